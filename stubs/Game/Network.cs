@@ -211,7 +211,9 @@ public class ZNet : MonoBehaviour
 
     void OnDestroy() { if (instance == this) instance = null; }
 
-    public bool IsServer() => true;
+    /// <summary>Stand-in only: this session acts as a client that is not the server (for the rights checks).</summary>
+    public bool m_actAsClient;
+    public bool IsServer() => !m_actAsClient;
     public bool IsDedicated() => false;
     public double GetTimeSeconds() => Time.timeAsDouble;
     public ZNetPeer GetPeer(long uid) => peers.FirstOrDefault(p => p.m_uid == uid);

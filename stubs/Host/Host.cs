@@ -32,6 +32,8 @@ namespace StandInHost
             GameWorld.Start();
             Loaded = Chainloader.LoadPlugins(FindPluginAssembly());
             PrefabManager.RaiseVanillaPrefabsAvailable();
+            // Loading the world takes a moment of game time, as it does in the game.
+            EngineLoop.Run(1f, 0.1f);
             Frames(3);
         }
 
@@ -126,7 +128,7 @@ namespace StandInHost
         /// <summary>The open windows' texts and widgets, top to bottom.</summary>
         public static List<string> WindowTexts() => Windows.Lines();
 
-        /// <summary>Hover text, new messages, new errors and the open window, as the game would show them.</summary>
+        /// <summary>Hover text, new messages, new errors, the large map's pins and the open window, as the game would show them.</summary>
         public static string Show()
         {
             var text = new StringBuilder();
@@ -134,6 +136,9 @@ namespace StandInHost
             var hover = Windows.Plain(HoverText);
             if (hover.Length > 0) text.AppendLine("hover: " + hover.Replace("\n", " / "));
             text.Append(Report());
+            var map = Minimap.instance;
+            if (map && map.Mode == Minimap.MapMode.Large)
+                text.AppendLine("map open, pins: " + string.Join(", ", map.Pins.Select(p => Windows.Plain(p.m_name) + " at X " + p.m_pos.x.ToString("0") + ", Z " + p.m_pos.z.ToString("0"))));
             var window = WindowTexts();
             if (window.Count > 0)
             {

@@ -53,10 +53,18 @@ namespace StandInHost
                 string head = string.Join(" ", words.Take(k)), context = string.Join(" ", words.Skip(k));
                 matches = clickable.Where(s => Captions(s).Any(c => Same(c, head)) && s.transform.parent
                     && RowTexts(s.transform.parent).Any(t => Same(t, context))).ToList();
+                // The window's own × also sits above every row: the tightest row showing the context wins.
+                if (matches.Count > 1)
+                {
+                    int tightest = matches.Min(s => Size(s.transform.parent));
+                    matches = matches.Where(s => Size(s.transform.parent) == tightest).ToList();
+                }
             }
             if (matches.Count > 1) throw new ArgumentException($"{matches.Count} things are named '{caption}'; add a word of their row (e.g. 'Go Ground').");
             return matches.FirstOrDefault();
         }
+
+        static int Size(Transform row) => row.GetComponentsInChildren<Transform>(true).Length;
 
         /// <summary>A pointer click, which does nothing on a widget that is not interactable.</summary>
         internal static void Click(Selectable target)

@@ -186,7 +186,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys every object and clears the engine's statics and clock.</summary>
+        /// <summary>Destroys every object and clears the engine's statics.</summary>
         public static void Reset()
         {
             foreach (var g in Object.All.OfType<GameObject>().Where(g => !g.destroyed && !g.transform.parentTransform).ToArray())
@@ -197,8 +197,8 @@ namespace UnityEngine
             behaviours.Clear();
             pendingDestroy.Clear();
             Errors.Clear();
-            Time.now = Time.fixedNow = Time.unscaledNow = 0f;
-            Time.frameCount = 0;
+            // The clock keeps running, as it does in one process across worlds: statics of a plug-in that
+            // outlive a world (timers, throttles) stay consistent with it.
             Time.timeScale = 1f;
         }
     }

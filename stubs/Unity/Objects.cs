@@ -522,23 +522,40 @@ namespace UnityEngine
             c.gameObject?.components.Remove(c);
         }
 
+        /// <summary>OnDisable, then OnDestroy, parent first; a child its parent moves out in those callbacks survives.</summary>
         internal static void DestroyObject(GameObject g)
         {
             if (g.destroyed) return;
-            foreach (var child in g.transform.children.ToArray()) DestroyObject(child.gameObject);
-            foreach (var c in g.components.ToArray())
-                if (c is Behaviour b && b.enableCalled) Disable(b);
-            foreach (var c in g.components.ToArray())
+            Walk(g, o =>
             {
-                if (c is MonoBehaviour m) m.StopAllCoroutines();
-                if (c is Behaviour b && b.awoken) EngineLoop.Call(b, "OnDestroy");
-            }
-            foreach (var c in g.components) c.destroyed = true;
+                foreach (var c in o.components.ToArray())
+                    if (c is Behaviour b && b.enableCalled) Disable(b);
+            });
+            Walk(g, o =>
+            {
+                foreach (var c in o.components.ToArray())
+                {
+                    if (c is MonoBehaviour m) m.StopAllCoroutines();
+                    if (c is Behaviour b && b.awoken && !b.destroyed) EngineLoop.Call(b, "OnDestroy");
+                }
+            });
             var parent = g.transform.parentTransform;
             if (parent) parent.children.Remove(g.transform);
             g.transform.parentTransform = null;
-            g.hierarchyActive = false;
-            g.destroyed = true;
+            Walk(g, o =>
+            {
+                foreach (var c in o.components) c.destroyed = true;
+                o.hierarchyActive = false;
+                o.destroyed = true;
+            });
+        }
+
+        /// <summary>This object, then the children it still has once the action ran on it.</summary>
+        static void Walk(GameObject g, Action<GameObject> action)
+        {
+            action(g);
+            foreach (var child in g.transform.children.ToArray())
+                if (child.parentTransform == g.transform && !child.gameObject.destroyed) Walk(child.gameObject, action);
         }
     }
 
