@@ -108,9 +108,6 @@ namespace BepInEx.Configuration
         public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
         public ICollection<ConfigDefinition> Keys => entries.Keys;
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-            => Bind(section, key, defaultValue, new ConfigDescription(description));
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             var definition = new ConfigDefinition(section, key);

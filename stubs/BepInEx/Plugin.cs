@@ -28,7 +28,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        [Flags] public enum DependencyFlags { HardDependency = 1 }
         public string DependencyGUID { get; }
         public DependencyFlags Flags { get; }
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
@@ -43,7 +43,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
-        public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -182,16 +182,6 @@ public class Player : Humanoid
         return Localization.instance != null ? Localization.instance.Localize(text) : text;
     }
 
-    /// <summary>
-    /// Stand-in only: use what the player looks at, as the Use button does (not while a window blocks input; pressing
-    /// the button with ZInput.Press("Use") for a frame also reaches windows that close on it).
-    /// </summary>
-    public bool UseHovered()
-    {
-        UpdateHover();
-        return m_hovering && !InputBlocked && Interact(m_hovering, false, false);
-    }
-
     bool Interact(GameObject go, bool hold, bool alt)
     {
         var interactable = go.GetComponentInParent<Interactable>();
@@ -200,8 +190,6 @@ public class Player : Humanoid
     #endregion
 
     #region Building
-    /// <summary>Stand-in only: the ghost being shown (null when none) and whether it is shown as valid.</summary>
-    public GameObject PlacementGhost => m_placementGhost;
     public bool PlacementGhostValid => m_placementGhost && m_placementGhost.activeSelf && m_placementGhostValid;
 
     /// <summary>Stand-in only: select a piece of the equipped hammer by prefab name (null leaves placement mode).</summary>

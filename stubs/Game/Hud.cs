@@ -9,9 +9,6 @@ namespace Splatform
     /// <summary>A platform account id (a map pin carries its author's).</summary>
     public struct PlatformUserID
     {
-        public string m_userID;
-        public PlatformUserID(string userID) { m_userID = userID; }
-        public override string ToString() => m_userID ?? "";
     }
 }
 
@@ -49,7 +46,7 @@ public class MessageHud : MonoBehaviour
 /// <summary>The map: pins and its mode.</summary>
 public class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4, None }
+    public enum PinType { Icon0, Icon1, Icon2, Icon3 }
     public enum MapMode { None, Small, Large }
 
     public class PinData
@@ -140,8 +137,6 @@ public static class Menu
     static bool visible;
     static Menu() { EngineLoop.Resetting += () => visible = false; }
     public static bool IsVisible() => visible;
-    /// <summary>Stand-in only.</summary>
-    public static void SetVisible(bool value) => visible = value;
 }
 
 /// <summary>The text entry dialog: not shown unless a test shows it.</summary>
@@ -150,8 +145,6 @@ public static class TextInput
     static bool visible;
     static TextInput() { EngineLoop.Resetting += () => visible = false; }
     public static bool IsVisible() => visible;
-    /// <summary>Stand-in only.</summary>
-    public static void SetVisible(bool value) => visible = value;
 }
 
 /// <summary>The in-game console: not shown unless a test shows it (it hides System.Console in files with using System).</summary>
@@ -160,8 +153,6 @@ public static class Console
     static bool visible;
     static Console() { EngineLoop.Resetting += () => visible = false; }
     public static bool IsVisible() => visible;
-    /// <summary>Stand-in only.</summary>
-    public static void SetVisible(bool value) => visible = value;
 }
 
 /// <summary>Buttons by name. A press lasts one frame.</summary>

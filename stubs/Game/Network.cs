@@ -38,7 +38,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID;
     public uint ID;
     public ZDOID(long userId, uint id) { UserID = userId; ID = id; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object other) => other is ZDOID id && Equals(id);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
@@ -62,7 +61,6 @@ public class ZDO
     readonly Dictionary<int, string> strings = new Dictionary<int, string>();
     readonly Dictionary<int, Vector3> vectors = new Dictionary<int, Vector3>();
     readonly Dictionary<int, Quaternion> quaternions = new Dictionary<int, Quaternion>();
-    readonly Dictionary<int, byte[]> arrays = new Dictionary<int, byte[]>();
 
     public bool IsValid() => valid;
     public int GetPrefab() => prefab;
@@ -73,7 +71,6 @@ public class ZDO
     public void SetRotation(Quaternion value) => rotation = value;
     public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
-    public bool HasOwner() => owner != 0;
     public bool IsOwner() => owner != 0 && owner == ZDOMan.GetSessionID();
 
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
@@ -83,7 +80,6 @@ public class ZDO
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, ZDOID value)
     {
         Set((name + "_u").GetStableHashCode(), value.UserID);
@@ -96,7 +92,6 @@ public class ZDO
     public void Set(int hash, bool value) => ints[hash] = value ? 1 : 0;
     public void Set(int hash, Vector3 value) => vectors[hash] = value;
     public void Set(int hash, Quaternion value) => quaternions[hash] = value;
-    public void Set(int hash, byte[] value) => arrays[hash] = value;
 
     public float GetFloat(string name, float fallback = 0f) => GetFloat(name.GetStableHashCode(), fallback);
     public int GetInt(string name, int fallback = 0) => GetInt(name.GetStableHashCode(), fallback);
@@ -105,7 +100,6 @@ public class ZDO
     public bool GetBool(string name, bool fallback = false) => GetBool(name.GetStableHashCode(), fallback);
     public Vector3 GetVec3(string name, Vector3 fallback) => GetVec3(name.GetStableHashCode(), fallback);
     public Quaternion GetQuaternion(string name, Quaternion fallback) => GetQuaternion(name.GetStableHashCode(), fallback);
-    public byte[] GetByteArray(string name, byte[] fallback = null) => arrays.TryGetValue(name.GetStableHashCode(), out var v) ? v : fallback;
     public ZDOID GetZDOID(string name) =>
         new ZDOID(GetLong((name + "_u").GetStableHashCode(), 0L), (uint)GetLong((name + "_i").GetStableHashCode(), 0L));
     public float GetFloat(int hash, float fallback = 0f) => floats.TryGetValue(hash, out var v) ? v : fallback;
@@ -125,7 +119,7 @@ public class ZDOMan
     readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     uint nextId;
 
-    public sealed class ZDOPeer { public ZNetPeer m_peer; }
+    public sealed class ZDOPeer { }
 
     static ZDOMan() { EngineLoop.Resetting += () => { instance = null; sessionId = 0; }; }
 
@@ -173,14 +167,6 @@ public class ZDOMan
     {
         foreach (var zdo in m_objectsByID.Values) if (!toSync.Contains(zdo)) toSync.Add(zdo);
     }
-
-    /// <summary>Stand-in only: the list a sync to this peer would carry.</summary>
-    public List<ZDO> SyncListFor(ZNetPeer peer)
-    {
-        var list = new List<ZDO>();
-        CreateSyncList(new ZDOPeer { m_peer = peer }, list);
-        return list;
-    }
 }
 
 public class ZNetPeer
@@ -188,7 +174,6 @@ public class ZNetPeer
     public long m_uid;
     public ZDOID m_characterID;
     public string m_playerName = "";
-    public Vector3 m_refPos;
     /// <summary>Stand-in only: whether the peer has finished connecting.</summary>
     public bool m_ready = true;
     public bool IsReady() => m_ready;
@@ -214,7 +199,6 @@ public class ZNet : MonoBehaviour
     /// <summary>Stand-in only: this session acts as a client that is not the server (for the rights checks).</summary>
     public bool m_actAsClient;
     public bool IsServer() => !m_actAsClient;
-    public bool IsDedicated() => false;
     public double GetTimeSeconds() => Time.timeAsDouble;
     public ZNetPeer GetPeer(long uid) => peers.FirstOrDefault(p => p.m_uid == uid);
     public ZNetPeer GetServerPeer() => null;
@@ -267,7 +251,6 @@ public class ZPackage
     public int Size() { writer.Flush(); return (int)stream.Length; }
     public byte[] GetArray() { writer.Flush(); return stream.ToArray(); }
     public void SetPos(int position) { writer.Flush(); stream.Position = position; }
-    public int GetPos() => (int)stream.Position;
 
     internal void WriteValue(object value)
     {
@@ -359,7 +342,6 @@ public class ZRoutedRpc
     [MethodImpl(MethodImplOptions.NoInlining)]
     private long GetServerPeerID() => server ? ZDOMan.GetSessionID() : 0L;
 
-    public void InvokeRoutedRPC(string method, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), method, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string method, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, method, parameters);
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string method, params object[] parameters) =>
@@ -387,10 +369,6 @@ public class ZNetView : MonoBehaviour
 {
     public static bool m_forceDisableInit;
     internal static ZDO initZDO;
-    public bool m_persistent = true;
-    public bool m_distant;
-    public int m_type;
-    public bool m_syncInitialScale;
     ZDO zdo;
     internal readonly RpcTable rpcs = new RpcTable();
 
@@ -433,8 +411,6 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, Action<long> handler) => rpcs.Add(name, handler);
     public void Register<T>(string name, Action<long, T> handler) => rpcs.Add(name, handler);
-    public void Register<T, U>(string name, Action<long, T, U> handler) => rpcs.Add(name, handler);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> handler) => rpcs.Add(name, handler);
 
     public void InvokeRPC(string method, params object[] parameters)
     {
@@ -490,7 +466,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject FindInstance(ZDOID id) { var view = FindView(id); return view ? view.gameObject : null; }
     public ZNetView FindInstance(ZDO zdo) => zdo == null ? null : FindView(zdo.m_uid);
-    public bool IsAreaReady(Vector3 point) => true;
 
     public void Destroy(GameObject target)
     {

@@ -62,7 +62,6 @@ public class PieceTable : MonoBehaviour
 public class HitData
 {
     public float m_damage;
-    public Vector3 m_point;
 }
 
 /// <summary>
@@ -215,7 +214,7 @@ public class Inventory
 /// <summary>A chest: its inventory is saved in the ZDO; it is in use while opened.</summary>
 public class Container : MonoBehaviour, Hoverable, Interactable
 {
-    public enum PrivacySetting { Public, Private }
+    public enum PrivacySetting { Public }
 
     public string m_name = "Container";
     public PrivacySetting m_privacy = PrivacySetting.Public;

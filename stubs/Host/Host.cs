@@ -81,7 +81,6 @@ namespace StandInHost
             else ZInput.Press(name);
             Frames(2);
         }
-        public static void Key(KeyCode key) { Input.Press(key); Frames(2); }
 
         /// <summary>Presses Use for one frame: the player uses what it looks at, as the game does.</summary>
         public static void Use() { ZInput.Press("Use"); Frames(2); }

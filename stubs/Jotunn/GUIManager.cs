@@ -23,8 +23,6 @@ namespace Jotunn.Managers
 
         /// <summary>Layer drawn above the game's GUI; made with the screen canvas on first use.</summary>
         public static GameObject CustomGUIFront { get { Boot(); return front; } }
-        /// <summary>Layer drawn behind the game's GUI.</summary>
-        public static GameObject CustomGUIBack { get { Boot(); return back; } }
 
         public Color ValheimOrange = new Color(1f, 0.631f, 0.235f, 1f);
         public Color ValheimBeige = new Color(1f, 0.888f, 0.678f, 1f);

@@ -27,7 +27,6 @@ namespace Jotunn
             System.Console.WriteLine(line);
         }
 
-        public static void LogDebug(object data) => Write("Debug", data);
         public static void LogInfo(object data) => Write("Info", data);
         public static void LogWarning(object data) => Write("Warning", data);
         public static void LogError(object data) => Write("Error", data);

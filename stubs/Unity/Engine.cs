@@ -14,7 +14,7 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine
 {
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public enum KeyCode
     {
@@ -40,9 +40,6 @@ namespace UnityEngine
 
         [SerializeField] internal float m_FieldOfView = 60f;
         public Camera() { cameras.Add(this); }
-
-        /// <summary>Vertical field of view in degrees.</summary>
-        public float fieldOfView { get => m_FieldOfView; set => m_FieldOfView = value; }
 
         /// <summary>The first enabled camera on an active object tagged "MainCamera".</summary>
         public static Camera main
@@ -113,14 +110,6 @@ namespace UnityEngine
             down.Add(key);
             held.Add(key);
             once.Add(key);
-        }
-
-        /// <summary>Stand-in only: holds the key down (GetKeyDown for the next frame too) until Hold(key, false).</summary>
-        public static void Hold(KeyCode key, bool pressed)
-        {
-            once.Remove(key);
-            if (pressed && held.Add(key)) down.Add(key);
-            else if (!pressed) held.Remove(key);
         }
     }
 

@@ -15,33 +15,15 @@ namespace UnityEngine
         internal static bool inFixed;
         public static float time => inFixed ? fixedNow : now;
         public static double timeAsDouble => time;
-        public static float deltaTime => inFixed ? fixedDeltaTime : delta;
         public static float unscaledTime => unscaledNow;
-        public static double unscaledTimeAsDouble => unscaledNow;
-        public static float unscaledDeltaTime => unscaledDelta;
-        public static float fixedTime => fixedNow;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledTime => fixedNow;
-        public static float realtimeSinceStartup => unscaledNow;
-        public static float smoothDeltaTime => delta;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep => inFixed;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
     }
 
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine("[Unity] " + message);
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarning(object message) => System.Console.WriteLine("[Unity warning] " + message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogError(object message) => System.Console.WriteLine("[Unity error] " + message);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) { EngineLoop.Errors.Add(exception); System.Console.WriteLine("[Unity exception] " + exception); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
     }
 
     /// <summary>The frame loop that stands in for Unity's player loop (stand-in only).</summary>

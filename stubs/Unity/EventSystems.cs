@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.EventSystems: the event system, event data, handler interfaces and
-// ExecuteEvents, through which the host clicks and submits UI widgets the way a pointer would.
+// ExecuteEvents, through which the host clicks UI widgets the way a pointer would.
 using System;
 using System.Linq;
 
@@ -30,14 +30,13 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; } = InputButton.Left;
     }
 
     public interface IEventSystemHandler { }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 
     public static class ExecuteEvents
     {
@@ -45,7 +44,6 @@ namespace UnityEngine.EventSystems
 
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } =
             (handler, data) => handler.OnPointerClick(ValidateEventData<PointerEventData>(data));
-        public static EventFunction<ISubmitHandler> submitHandler { get; } = (handler, data) => handler.OnSubmit(data);
 
         public static T ValidateEventData<T>(BaseEventData data) where T : class
         {
@@ -64,14 +62,6 @@ namespace UnityEngine.EventSystems
                 catch (Exception error) { Debug.LogException(error); }
             }
             return handlers.Length > 0;
-        }
-
-        /// <summary>Sends the event to the nearest object up from the root that can handle it.</summary>
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-        {
-            for (var t = root ? root.transform : null; t; t = t.parent)
-                if (Execute(t.gameObject, eventData, callbackFunction)) return t.gameObject;
-            return null;
         }
     }
 }

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
+    public enum RigidbodyInterpolation { None, Interpolate }
 
     public struct LayerMask
     {

@@ -6,20 +6,20 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum CullMode { Off, Front, Back }
+    public enum CullMode { Off }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, DXT1 = 10, DXT5 = 12, BGRA32 = 14 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum MotionVectorGenerationMode { Camera, Object }
+    public enum ColorSpace { Gamma = 0, Linear = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Point, Bilinear }
 
     public static class QualitySettings
     {
@@ -309,7 +309,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public string[] shaderKeywords => keywords.ToArray();
 
         internal override Object CloneObject()

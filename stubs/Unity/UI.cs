@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter }
     public enum VerticalWrapMode { Truncate, Overflow }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
@@ -76,7 +76,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
         [SerializeField] internal Sprite m_Sprite;
         [SerializeField] internal Type m_Type;
         [SerializeField] internal bool m_PreserveAspect;
@@ -126,7 +126,7 @@ namespace UnityEngine.UI
         internal bool Usable => IsActive() && IsInteractable();
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
         ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
@@ -134,10 +134,9 @@ namespace UnityEngine.UI
 
         void Press() { if (Usable) m_OnClick.Invoke(); }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Toggle : Selectable, IPointerClickHandler
     {
         public class ToggleEvent : UnityEvent<bool> { }
         [SerializeField] internal bool m_IsOn;
@@ -154,7 +153,6 @@ namespace UnityEngine.UI
         }
         void InternalToggle() { if (Usable) isOn = !isOn; }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) InternalToggle(); }
-        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
     }
 
     public class Slider : Selectable
@@ -194,7 +192,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Dropdown : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Dropdown : Selectable, IPointerClickHandler
     {
         [Serializable]
         public class OptionData
@@ -240,12 +238,11 @@ namespace UnityEngine.UI
         public void Show() { }
         public void Hide() { }
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
-        public virtual void OnSubmit(BaseEventData eventData) => Show();
     }
 
-    public class InputField : Selectable, ISubmitHandler
+    public class InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber }
         public class SubmitEvent : UnityEvent<string> { }
         public class OnChangeEvent : UnityEvent<string> { }
         [SerializeField] internal Text m_TextComponent;
@@ -262,7 +259,6 @@ namespace UnityEngine.UI
         public ContentType contentType { get => m_ContentType; set => m_ContentType = value; }
         public int characterLimit { get => m_CharacterLimit; set => m_CharacterLimit = Math.Max(0, value); }
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public bool isFocused => focused;
         public string text { get => m_Text; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
@@ -314,14 +310,6 @@ namespace UnityEngine.UI
             if (EventSystem.current && EventSystem.current.currentSelectedGameObject == gameObject)
                 EventSystem.current.SetSelectedGameObject(null);
             m_OnEndEdit.Invoke(m_Text);
-        }
-
-        /// <summary>Enter in the field: editing ends and onEndEdit is raised.</summary>
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            if (!Usable) return;
-            focused = true;
-            DeactivateInputField();
         }
     }
 

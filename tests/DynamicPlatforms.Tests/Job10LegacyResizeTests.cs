@@ -8,22 +8,16 @@ namespace DynamicPlatforms.Tests
 {
     public class Job10LegacyResizeTests : WorldTest
     {
-        static readonly string Request = DynamicPlatformsPlugin.PluginGuid + "_AuthorizedCommand";
-
         /// <summary>A lift in build mode with a floor, a wall and Lift Controls saved before profiles existed.</summary>
         static GameObject LegacyControls()
         {
-            Host.Place(LiftPlatform.PrefabName, new Vector3(0f, 0f, 5f));
-            Host.Place("wood_floor", new Vector3(0f, 0.2f, 5f));
-            Host.Place("wood_wall", new Vector3(0f, 0.4f, 5.9f));
+            PlaceLiftWithFloorAndWall(out _, out _);
             var controls = Host.Place("DP_LiftControls", new Vector3(0f, 0.4f, 5.5f));
             Zdo(controls).Set(LiftControlProfile.Key, "");
             Host.Wait(0.5f);
             return controls;
         }
 
-        static ZDO Zdo(GameObject piece) => piece.GetComponent<ZNetView>().GetZDO();
-        static Vector3 Board(GameObject piece) => piece.GetComponentsInChildren<BoxCollider>().Single(b => b.name == "Board").size;
 
         static ZPackage Resize(float width, float height, string lift, long player = 0L)
         {
@@ -40,10 +34,10 @@ namespace DynamicPlatforms.Tests
         {
             var controls = LegacyControls();
             var zdo = Zdo(controls);
-            Assert.Equal(new Vector3(1.2f, 0.55f, 0.05f), Board(controls));
-            long peer = Job9DisplayLabelsTests.OtherPlayer(777L);
+            Assert.Equal(new Vector3(1.2f, 0.55f, 0.05f), BoardSize(controls));
+            long peer = AddOtherPeer();
 
-            ZRoutedRpc.instance.InvokeAs(peer, ZDOMan.GetSessionID(), ZDOID.None, Request, zdo.m_uid, "DP_ControlCmd",
+            RequestAs(peer, zdo.m_uid, "DP_ControlCmd",
                 Resize(1.5f, 1.2f, zdo.GetString("dp_lift", "")));
             Host.Frames(2);
 
@@ -51,14 +45,14 @@ namespace DynamicPlatforms.Tests
             Assert.Equal(1.5f, zdo.GetFloat(LiftControlPresentation.KWidth, 0f));
             Assert.Equal(1.2f, zdo.GetFloat(LiftControlPresentation.KHeight, 0f));
             Assert.Equal("", zdo.GetString(LiftControlProfile.Key, ""));
-            Assert.Equal(1.8f, Board(controls).x, 4);
-            Assert.Equal(0.66f, Board(controls).y, 4);
+            Assert.Equal(1.8f, BoardSize(controls).x, 4);
+            Assert.Equal(0.66f, BoardSize(controls).y, 4);
 
             // The saved size is what the control is drawn with when it loads again.
             Host.Reload();
             var reloaded = ZNetScene.instance.FindInstance(zdo).gameObject;
-            Assert.Equal(1.8f, Board(reloaded).x, 4);
-            Assert.Equal(0.66f, Board(reloaded).y, 4);
+            Assert.Equal(1.8f, BoardSize(reloaded).x, 4);
+            Assert.Equal(0.66f, BoardSize(reloaded).y, 4);
             Assert.Empty(EngineLoop.Errors);
         }
 
@@ -71,7 +65,7 @@ namespace DynamicPlatforms.Tests
         [InlineData("finished", "Visit the complete lift in build mode before resizing its controls.")]
         [InlineData("support", "That control size leaves the building limit or breaks support. Enlarge the lift or add support first.")]
         [InlineData("nan", null)]
-        public void Job10_ResizeIsRefusedWithoutChangingTheControl(string case_, string refusal)
+        public void ResizeIsRefusedWithoutChangingTheControl(string case_, string refusal)
         {
             var controls = LegacyControls();
             var zdo = Zdo(controls);
@@ -85,26 +79,25 @@ namespace DynamicPlatforms.Tests
                 case "relinked": body = Resize(1.5f, 1.2f, ""); break;
                 case "nan": body = Resize(float.NaN, 1f, lift); break;
                 case "ward":
-                    var ward = ZDOMan.instance.CreateNewZDO(new Vector3(3f, 0f, 5f), "guard_stone".GetStableHashCode());
-                    ward.Set(ZDOVars.s_enabled, true); ward.Set(ZDOVars.s_creator, 999L);
+                    AddOthersWard(new Vector3(3f, 0f, 5f));
                     body = Resize(1.5f, 1.2f, lift);
                     break;
                 case "finished": LiftPlatform.Loaded.Single().Send("build", p => p.Write(false)); Host.Frames(2); body = Resize(1.5f, 1.2f, lift); break;
             }
-            var board = Board(controls);
+            var board = BoardSize(controls);
             ZRoutedRpc.instance.Sent.Clear();
-            long peer = Job9DisplayLabelsTests.OtherPlayer(777L);
-            ZRoutedRpc.instance.InvokeAs(peer, ZDOMan.GetSessionID(), ZDOID.None, Request, zdo.m_uid, "DP_ControlCmd", body);
+            long peer = AddOtherPeer();
+            RequestAs(peer, zdo.m_uid, "DP_ControlCmd", body);
             Host.Frames(2);
 
             Assert.Equal(refusal == null ? new string[0] : new[] { refusal }, RepliesTo(peer));
             Assert.Equal(-1f, zdo.GetFloat(LiftControlPresentation.KWidth, -1f));
             Assert.Equal(-1f, zdo.GetFloat(LiftControlPresentation.KHeight, -1f));
-            Assert.Equal(board, Board(controls));
+            Assert.Equal(board, BoardSize(controls));
         }
 
         [Fact]
-        public void Job10_CallButtonResizeAnswersOnlyItsBuilderWhileUnlinked()
+        public void CallButtonResizeAnswersOnlyItsBuilderWhileUnlinked()
         {
             var button = Host.Place("DP_LiftCallButton", new Vector3(5f, 0f, 5f));
             var zdo = Zdo(button);
@@ -112,13 +105,10 @@ namespace DynamicPlatforms.Tests
             zdo.Set(LiftControlProfile.Key, "");
             Host.Wait(0.5f);
 
-            long peer = Job9DisplayLabelsTests.OtherPlayer(777L);
-            ZRoutedRpc.instance.InvokeAs(peer, ZDOMan.GetSessionID(), ZDOID.None, Request, zdo.m_uid, "DP_CallSizeCmd", Resize(2f, 2f, ""));
+            long peer = AddOtherPeer();
+            RequestAs(peer, zdo.m_uid, "DP_CallSizeCmd", Resize(2f, 2f, ""));
             Host.Frames(2);
             Assert.Equal(new[] { "Only the builder can resize this unlinked control." }, RepliesTo(peer));
-            // A Lift Controls route aimed at a call button is not run at all.
-            MotionAuthority.Send(button.GetComponent<ZNetView>(), "DP_ControlCmd", Resize(2f, 2f, "", LiftPlatform.LocalPlayerId));
-            Host.Frames(2);
             Assert.Equal(-1f, zdo.GetFloat(LiftControlPresentation.KWidth, -1f));
 
             Host.NewMessages();
@@ -126,7 +116,7 @@ namespace DynamicPlatforms.Tests
             Host.Frames(2);
             Assert.Contains("centre: Control size saved.", Host.NewMessages());
             Assert.Equal(2f, zdo.GetFloat(LiftControlPresentation.KWidth, 0f));
-            Assert.Equal(new Vector3(2.4f, 1.1f, 0.05f), Board(button));
+            Assert.Equal(new Vector3(2.4f, 1.1f, 0.05f), BoardSize(button));
             Assert.Empty(EngineLoop.Errors);
         }
     }

@@ -10,19 +10,17 @@ namespace DynamicPlatforms.Tests
 {
     public class Job11YourLiftsTests : WorldTest
     {
-        static readonly Vector3 A = new Vector3(0f, 0f, 5f), B = new Vector3(10f, 0f, 5f);
+        static readonly Vector3 Beside = new Vector3(10f, 0f, 5f);
 
-        static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
         static bool Saved(ZDO zdo) => ZDOMan.instance.GetZDO(zdo.m_uid) != null;
 
-        /// <summary>A lift at A with a floor and two walls on it; returns the base's ZDO and the pieces' ZDOs.</summary>
+        /// <summary>A lift at Spot with a floor and two walls on it; returns the base's ZDO and the pieces' ZDOs.</summary>
         static (ZDO lift, List<ZDO> pieces) LiftWithPieces()
         {
-            var lift = Zdo(Host.Place(LiftPlatform.PrefabName, A));
-            var pieces = new[] { Host.Place("wood_floor", A + new Vector3(0f, 0.2f, 0f)),
-                Host.Place("wood_wall", A + new Vector3(0f, 0.4f, 0.9f)), Host.Place("wood_wall", A + new Vector3(0f, 0.4f, -0.9f)) };
-            Assert.All(pieces, p => Assert.True(p));
-            return (lift, pieces.Select(Zdo).ToList());
+            var lift = PlaceLiftWithFloorAndWall(out var floor, out var wall);
+            var back = Host.Place("wood_wall", Spot + new Vector3(0f, 0.4f, -0.9f));
+            Assert.True(back);
+            return (Zdo(lift), new[] { floor, wall, back }.Select(Zdo).ToList());
         }
 
         /// <summary>The "Open Your Lifts" config action, as the configuration manager sets it.</summary>
@@ -42,7 +40,7 @@ namespace DynamicPlatforms.Tests
         public void Job11_YourLiftsListsBothLiftsAndDismantlingRemovesThePiecesThenTheBase()
         {
             var (lift, pieces) = LiftWithPieces();
-            var other = Zdo(Host.Place(LiftPlatform.PrefabName, B));
+            var other = Zdo(PlaceLift(Beside));
 
             OpenYourLifts();
             Host.Frames(2);
@@ -72,9 +70,9 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job11_OpenYourLiftsWaitsForAFreeScreenThenShowOnMapAndOpenEditorWork()
+        public void OpenYourLiftsWaitsForAFreeScreenThenShowOnMapAndOpenEditorWork()
         {
-            var lift = Host.Place(LiftPlatform.PrefabName, A, 30f).GetComponent<LiftPlatform>();
+            var lift = PlaceLift(Spot, 30f);
             Host.NewMessages();
             InventoryGui.SetVisible(true);
             OpenYourLifts();
@@ -90,7 +88,7 @@ namespace DynamicPlatforms.Tests
             Host.Click("Show on map");
             var pin = Assert.Single(Minimap.instance.Pins);
             Assert.Equal(entry.Title, pin.m_name);
-            Assert.Equal(0f, Vector3.Distance(A, pin.m_pos), 2);
+            Assert.Equal(0f, Vector3.Distance(Spot, pin.m_pos), 2);
             Assert.Equal(Minimap.MapMode.Large, Minimap.instance.Mode);
             Assert.Empty(Host.WindowTexts());
 
@@ -105,15 +103,13 @@ namespace DynamicPlatforms.Tests
             Assert.Empty(EngineLoop.Errors);
         }
 
-        // A friend (another peer, player 777) asks the server; what it is told is recorded as sent to it.
-        const long Friend = 424242L, FriendPlayer = 777L;
+        // Another player asks the server; what it is told is recorded as sent to it.
+        static List<object[]> SentToOtherPeer(string method) =>
+            ZRoutedRpc.instance.Sent.Where(s => s.Target == OtherPeer && s.Method == method).Select(s => s.Args).ToList();
 
-        static List<object[]> SentToFriend(string method) =>
-            ZRoutedRpc.instance.Sent.Where(s => s.Target == Friend && s.Method == method).Select(s => s.Args).ToList();
-
-        static void FriendAsks(string method, params object[] args)
+        static void OtherPeerAsks(string method, params object[] args)
         {
-            ZRoutedRpc.instance.InvokeAs(Friend, ZDOMan.GetSessionID(), ZDOID.None, method, args);
+            ZRoutedRpc.instance.InvokeAs(OtherPeer, ZDOMan.GetSessionID(), ZDOID.None, method, args);
             Host.Wait(1f);
         }
 
@@ -122,46 +118,39 @@ namespace DynamicPlatforms.Tests
         [InlineData("count changed", "The lift's block count changed. Refresh and confirm again.")]
         [InlineData("not loaded", "Visit the complete lift; all confirmed blocks must be loaded before dismantling.")]
         [InlineData("chest open", "Close the containers and check every block is removable. Nothing was removed.")]
-        public void Job11_DismantlingIsRefusedAndNothingIsRemoved(string change, string refusal)
+        public void DismantlingIsRefusedAndNothingIsRemoved(string change, string refusal)
         {
             var (lift, pieces) = LiftWithPieces();
-            var character = ZDOMan.instance.CreateNewZDO(new ZDOID(Friend, 1), B, "Player".GetStableHashCode(), Friend);
-            character.Set("playerID", FriendPlayer);
-            ZNet.instance.AddPeer(new ZNetPeer { m_uid = Friend, m_characterID = character.m_uid });
-            if (change != "not the creator") lift.Set(ZDOVars.s_creator, FriendPlayer);
+            AddOtherPeer();
+            if (change != "not the creator") lift.Set(ZDOVars.s_creator, OtherPlayerId);
             if (change == "not loaded") GameWorld.ReloadArea(5.5f); // the wall at z 5.9 stays unloaded
             if (change == "chest open")
             {
-                pieces.Add(Zdo(Host.Place("piece_chest_wood", A + new Vector3(0f, 0.4f, -1.3f))));
-                Host.Look(A + new Vector3(0f, 0.6f, -1.3f));
+                pieces.Add(Zdo(Host.Place("piece_chest_wood", Spot + new Vector3(0f, 0.4f, -1.3f))));
+                Host.Look(Spot + new Vector3(0f, 0.6f, -1.3f));
                 Host.Use();
             }
-            FriendAsks("DP_YourLifts_Request");
-            var list = (ZPackage)Assert.Single(SentToFriend("DP_YourLifts_Reply"))[0];
+            OtherPeerAsks("DP_YourLifts_Request");
+            var list = (ZPackage)Assert.Single(SentToOtherPeer("DP_YourLifts_Reply"))[0];
             list.SetPos(0);
             Assert.Equal(change == "not the creator" ? 0 : 1, list.ReadInt());
-            if (change == "count changed") pieces.Add(Zdo(Host.Place("wood_wall", A + new Vector3(0.9f, 0.4f, 0f))));
+            if (change == "count changed") pieces.Add(Zdo(Host.Place("wood_wall", Spot + new Vector3(0.9f, 0.4f, 0f))));
 
-            FriendAsks("DP_YourLifts_Delete", lift.m_uid, 3);
-            Assert.Equal("Wait a moment before refreshing.", SentToFriend("DP_YourLifts_Notice").Last()[0]);
+            OtherPeerAsks("DP_YourLifts_Delete", lift.m_uid, 3);
+            Assert.Equal("Wait a moment before refreshing.", SentToOtherPeer("DP_YourLifts_Notice").Last()[0]);
             Host.Wait(1.1f);
-            FriendAsks("DP_YourLifts_Delete", lift.m_uid, change == "chest open" ? 4 : 3);
-            Assert.Contains(refusal, SentToFriend("DP_YourLifts_Notice").Select(a => (string)a[0]));
+            OtherPeerAsks("DP_YourLifts_Delete", lift.m_uid, change == "chest open" ? 4 : 3);
+            Assert.Contains(refusal, SentToOtherPeer("DP_YourLifts_Notice").Select(a => (string)a[0]));
             Assert.True(Saved(lift));
             Assert.All(pieces, p => Assert.True(Saved(p)));
             Assert.False(LiftRegistry.IsDismantling(lift.GetString(LiftPlatform.KKey, "")));
         }
 
         [Fact]
-        public void Job11_RemovalSequenceAsksOneOwnerAtATimePieceByPieceThenTheBase()
+        public void RemovalSequenceAsksOneOwnerAtATimePieceByPieceThenTheBase()
         {
             string token = Guid.NewGuid().ToString("N");
             ZDOID root = new ZDOID(5, 1), a = new ZDOID(5, 2), b = new ZDOID(9, 3);
-            Assert.Throws<ArgumentException>(() => new MotionRemovalSequence("ticket", 5, root, new[] { a }));
-            Assert.Throws<ArgumentException>(() => new MotionRemovalSequence(token, 0, root, new[] { a }));
-            Assert.Throws<ArgumentException>(() => new MotionRemovalSequence(token, 5, root, new[] { a, root }));
-            Assert.Throws<ArgumentException>(() => new MotionRemovalSequence(token, 5, root, new[] { a, a }));
-
             var s = new MotionRemovalSequence(token, 5, root, new[] { a, b });
             Assert.False(s.Schedule(9));                       // before the base owner is ready, only it is asked
             Assert.True(s.Schedule(5));

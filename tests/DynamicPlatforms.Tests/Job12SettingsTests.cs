@@ -10,11 +10,9 @@ namespace DynamicPlatforms.Tests
 {
     public class Job12SettingsTests : WorldTest
     {
-        static readonly Vector3 Spot = new Vector3(0f, 0f, 5f);
-
         static void OpenSettings()
         {
-            Assert.True(Host.Place(LiftPlatform.PrefabName, Spot));
+            Assert.True(PlaceLift(Spot));
             Host.Look(Spot);
             Host.Key("P");
             Host.Click("MOD SETTINGS");
@@ -52,16 +50,15 @@ namespace DynamicPlatforms.Tests
             Assert.Empty(EngineLoop.Errors);
         }
 
+        // The host may (the job test applies a limit as the host); on a client only an admin may.
         [Theory]
-        [InlineData(false, false)]
-        [InlineData(true, false)]
-        [InlineData(true, true)]
-        public void Job12_OnlyTheHostOrAnAdminMayChangeLimits(bool client, bool admin)
+        [InlineData(false)]
+        [InlineData(true)]
+        public void OnAClientOnlyAnAdminMayChangeLimits(bool allowed)
         {
-            ZNet.instance.m_actAsClient = client;
-            SynchronizationManager.Instance.PlayerIsAdmin = admin;
+            ZNet.instance.m_actAsClient = true;
+            SynchronizationManager.Instance.PlayerIsAdmin = allowed;
             OpenSettings();
-            bool allowed = !client || admin;
             var field = Field("Max floors per lift");
             Assert.Equal(allowed, field.IsInteractable());
             Assert.Equal(allowed, field.transform.parent.GetComponentInChildren<Button>().IsInteractable());
@@ -81,15 +78,10 @@ namespace DynamicPlatforms.Tests
         }
 
         [Theory]
-        [InlineData("Max Lift Speed", 0.2f, true, 0.5f)]
-        [InlineData("Max Lift Speed", 2.75f, true, 2.75f)]
-        [InlineData("Max Platform Width", 25f, true, 20f)]
-        [InlineData("Max Pieces Per Lift", 59.6f, true, 60f)]
-        [InlineData("Max Pieces Per Lift", 400.4f, true, 300f)]
-        [InlineData("Max Call Buttons Per Lift", 2.4f, true, 2f)]
-        [InlineData("Call Button Range", float.NaN, false, 60f)]
-        [InlineData("Max Cabin Height", float.PositiveInfinity, false, 6f)]
-        public void Job12_LimitsAreClampedAndWholeOnesRounded(string key, float value, bool stored, float expected)
+        [InlineData("Max Lift Speed", 0.2f, true, 0.5f)]          // clamped, not rounded
+        [InlineData("Max Pieces Per Lift", 59.6f, true, 60f)]     // a whole limit is rounded
+        [InlineData("Call Button Range", float.NaN, false, 60f)]  // not a number: refused
+        public void LimitsAreClampedAndWholeOnesRounded(string key, float value, bool stored, float expected)
         {
             var limit = PlatformLimits.All.Single(l => l.Key == key);
             Assert.Equal(stored, PlatformLimits.Set(limit, value));

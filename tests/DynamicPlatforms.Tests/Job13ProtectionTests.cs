@@ -6,22 +6,10 @@ namespace DynamicPlatforms.Tests
 {
     public class Job13ProtectionTests : WorldTest
     {
-        static readonly Vector3 Spot = new Vector3(0f, 0f, 5f);
         static readonly Vector3 WallAt = new Vector3(0f, 0.4f, 0.9f), FloorAt = new Vector3(0f, 0.2f, 0f);
 
-        static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
         static float Health(GameObject go) => Zdo(go).GetFloat(ZDOVars.s_health, go.GetComponent<WearNTear>().m_health);
         static void Hit(GameObject go, float damage) { go.GetComponent<WearNTear>().Damage(new HitData { m_damage = damage }); Host.Frames(1); }
-
-        /// <summary>A lift with a floor and a wall on it, still in build mode.</summary>
-        static LiftPlatform BuildLift(out GameObject floor, out GameObject wall)
-        {
-            var lift = Host.Place(LiftPlatform.PrefabName, Spot).GetComponent<LiftPlatform>();
-            floor = Host.Place("wood_floor", Spot + FloorAt);
-            wall = Host.Place("wood_wall", Spot + WallAt);
-            Assert.Equal(2, lift.Members.Count);
-            return lift;
-        }
 
         /// <summary>Looks at a point and removes what is there with the hammer; returns the centre messages.</summary>
         static string Remove(Vector3 at, bool removed)
@@ -35,16 +23,9 @@ namespace DynamicPlatforms.Tests
         [Fact]
         public void Job13_LiftPiecesAreProtectedOutsideBuildModeAndTheEmptyBaseGoes()
         {
-            var lift = BuildLift(out var floor, out var wall);
+            var lift = PlaceLiftWithFloorAndWall(out var floor, out var wall);
             Host.Stand(Spot + new Vector3(0f, 0.4f, -0.5f)); // on the lift's floor, to ride it up
-            Host.Look(Spot + new Vector3(0f, 0.1f, -1.3f));
-            Host.Key("P");
-            Host.Click("FLOORS");
-            Host.Set("New floor name", "Top");
-            Host.Set("height", "4");
-            Host.Click("Add");
-            Host.Click("THIS LIFT");
-            Host.Click("Finish building");
+            OpenEditorAndAddFloors(Spot + new Vector3(0f, 0.1f, -1.3f), true, ("Top", 4f));
             Host.Click("FLOORS");
             Host.Click("Go Top");
             Host.Key("Escape");
@@ -84,26 +65,25 @@ namespace DynamicPlatforms.Tests
         [InlineData("locked", "centre: This lift is locked by its builder.")]
         [InlineData("dismantling", "centre: This lift is being dismantled.")]
         [InlineData("someone else's empty base", "centre: Only the builder can remove this empty lift.")]
-        public void Job13_RemovalIsRefusedOnALockedOrDismantlingLiftAndForAnotherBuildersBase(string state, string message)
+        public void RemovalIsRefusedOnALockedOrDismantlingLiftAndForAnotherBuildersBase(string state, string message)
         {
             LiftPlatform lift;
             GameObject target;
             Vector3 aim;
             if (state == "someone else's empty base")
             {
-                lift = Host.Place(LiftPlatform.PrefabName, Spot).GetComponent<LiftPlatform>();
+                lift = PlaceLift(Spot);
                 target = lift.gameObject;
                 aim = Spot + new Vector3(0f, 0.1f, -1.3f);
             }
             else
             {
-                lift = BuildLift(out _, out target);
+                lift = PlaceLiftWithFloorAndWall(out _, out target);
                 aim = Spot + WallAt + Vector3.up;
             }
-            var root = Zdo(lift.gameObject);
             if (state == "dismantling") lift.BeginDismantling();
-            else root.Set(ZDOVars.s_creator, Host.Player.GetPlayerID() + 1);
-            if (state == "locked") root.Set(LiftPlatform.KLocked, true);
+            else if (state == "locked") LockByAnotherBuilder(lift);
+            else Zdo(lift).Set(ZDOVars.s_creator, Host.Player.GetPlayerID() + 1);
 
             Assert.Equal(message, Remove(aim, false));
             Host.Frames(3);
@@ -112,9 +92,9 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job13_DamageAndChestsFollowBuildModeAndDismantling()
+        public void DamageAndChestsFollowBuildModeAndDismantling()
         {
-            var lift = BuildLift(out _, out var wall);
+            var lift = PlaceLiftWithFloorAndWall(out _, out var wall);
             var beside = Host.Place("wood_wall", Spot + new Vector3(0f, 0f, 3f));
             var chest = Host.Place("piece_chest_wood", Spot + new Vector3(0f, 0.4f, -0.4f));
             Assert.Contains(chest.GetComponent<LiftAttachment>(), lift.Members);

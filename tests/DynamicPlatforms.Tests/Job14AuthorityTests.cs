@@ -10,27 +10,8 @@ namespace DynamicPlatforms.Tests
 {
     public class Job14AuthorityTests : WorldTest
     {
-        static readonly Vector3 Spot = new Vector3(0f, 0f, 5f);
-        const string Request = DynamicPlatformsPlugin.PluginGuid + "_AuthorizedCommand", Notice = DynamicPlatformsPlugin.PluginGuid + "_AuthorityNotice";
-        const long Other = 7001L, OtherPlayer = 700L;
         static long Self => ZDOMan.GetSessionID();
         static List<(long Target, ZDOID Zdo, string Method, object[] Args)> Sent => ZRoutedRpc.instance.Sent;
-
-        static LiftPlatform PlaceLift() => Host.Place(LiftPlatform.PrefabName, Spot).GetComponent<LiftPlatform>();
-        static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-
-        /// <summary>Another player's connection; its character is a Player ZDO with that owner and prefab unless told otherwise.</summary>
-        static void AddPeer(long uid, long playerId, bool ready = true, bool character = true, long characterOwner = 0, string prefab = "Player")
-        {
-            var peer = new ZNetPeer { m_uid = uid, m_ready = ready, m_playerName = "peer" + uid };
-            if (character)
-            {
-                var zdo = ZDOMan.instance.CreateNewZDO(new ZDOID(uid, 1), Vector3.zero, prefab.GetStableHashCode(), characterOwner != 0 ? characterOwner : uid);
-                zdo.Set("playerID", playerId);
-                peer.m_characterID = zdo.m_uid;
-            }
-            ZNet.instance.AddPeer(peer);
-        }
 
         static ZPackage Body(string command, Action<ZPackage> write = null)
         {
@@ -43,14 +24,14 @@ namespace DynamicPlatforms.Tests
 
         /// <summary>A routed request to the server (this host), as the given peer sends it.</summary>
         static void Ask(long sender, ZDOID target, string route, string command, Action<ZPackage> write = null) =>
-            ZRoutedRpc.instance.InvokeAs(sender, Self, ZDOID.None, Request, target, route, Body(command, write));
+            RequestAs(sender, target, route, Body(command, write));
 
-        static List<string> NoticesTo(long peer) => Sent.Where(s => s.Target == peer && s.Method == Notice).Select(s => (string)s.Args[0]).ToList();
+        static List<string> NoticesTo(long peer) => Sent.Where(s => s.Target == peer && s.Method == AuthorityNotice).Select(s => (string)s.Args[0]).ToList();
 
         [Fact]
         public void Job14_ARoutedLiftCommandIsCheckedOnTheServerAndHandedToTheOwner()
         {
-            var lift = PlaceLift();
+            var lift = PlaceLift(Spot);
             var zdo = Zdo(lift);
             Host.Look(Spot + new Vector3(0f, 0.1f, 0f));
             Host.Key("P");
@@ -59,13 +40,13 @@ namespace DynamicPlatforms.Tests
             Assert.Equal(3f, zdo.GetFloat(LiftPlatform.KSpeed, 0f));
 
             // Another peer owns the lift now: the server hands it the command in an envelope naming the checked sender and player.
-            AddPeer(Other, OtherPlayer);
-            zdo.SetOwner(Other);
+            AddOtherPeer();
+            zdo.SetOwner(OtherPeer);
             Host.Key("P");
             Host.Set("Lift speed (m/s)", "1.5");
             Host.Key("Escape");
             var sent = Sent.Single(s => s.Method == "DP_LiftCmd");
-            Assert.Equal((Other, zdo.m_uid), (sent.Target, sent.Zdo));
+            Assert.Equal((OtherPeer, zdo.m_uid), (sent.Target, sent.Zdo));
             var envelope = new ZPackage(((ZPackage)sent.Args[0]).GetArray());
             Assert.Equal(Self, envelope.ReadLong());
             Assert.Equal(Host.Player.GetPlayerID(), envelope.ReadLong());
@@ -80,69 +61,68 @@ namespace DynamicPlatforms.Tests
         [Fact]
         public void OnlyAReadyPeerWhoseOwnPlayerCharacterIsKnownMayCommand()
         {
-            var zdo = Zdo(PlaceLift());
-            AddPeer(1L, 0L, character: false);
-            AddPeer(2L, 0L, ready: false, character: false);
-            AddPeer(3L, 300L, characterOwner: 99L);
-            AddPeer(4L, 400L, prefab: "wood_floor");
-            AddPeer(5L, 500L);
+            var zdo = Zdo(PlaceLift(Spot));
+            AddOtherPeer(1L, 0L, character: false);
+            AddOtherPeer(2L, 0L, ready: false, character: false);
+            AddOtherPeer(3L, 300L, characterOwner: 99L);
+            AddOtherPeer(4L, 400L, prefab: "wood_floor");
+            AddOtherPeer(5L, 500L);
             for (long peer = 5; peer >= 1; peer--) Ask(peer, zdo.m_uid, "DP_LiftCmd", "speed", p => p.Write(peer * 0.5f));
 
             foreach (long refused in new[] { 1L, 3L, 4L }) Assert.Equal(new[] { MotionAuthority.PlayerNotReady }, NoticesTo(refused));
-            Assert.Empty(Sent.Where(s => s.Target == 2L || s.Target == 5L));
+            Assert.DoesNotContain(Sent, s => s.Target == 2L || s.Target == 5L);
             Assert.Equal(2.5f, zdo.GetFloat(LiftPlatform.KSpeed, 0f)); // peer 5's, sent first
         }
 
         [Fact]
         public void RequestsRunOnlyOnTheirRouteAndPrefabAtMost60ASecondASender()
         {
-            var lift = PlaceLift();
-            var button = ZDOMan.instance.CreateNewZDO(new ZDOID(Self, 999), Spot, "DP_LiftCallButton".GetStableHashCode(), Self);
+            var lift = PlaceLift(Spot);
+            var button = ZDOMan.instance.CreateNewZDO(Spot, "DP_LiftCallButton".GetStableHashCode());
             Host.NewMessages();
             Ask(Self, lift.RootId, "DP_LiftCmd", "fly");
             Assert.Equal(new[] { "centre: Unknown lift command." }, Host.NewMessages());
             Ask(Self, button.m_uid, "DP_LiftCmd", "fly");
-            Ask(Self, lift.RootId, "DP_CallCmd", "fly");
             Ask(Self, lift.RootId, "DP_Unknown", "fly");
             Assert.Empty(Host.NewMessages());
 
-            AddPeer(Other, 0L, character: false);
-            for (int i = 0; i < 61; i++) Ask(Other, lift.RootId, "DP_LiftCmd", "speed", p => p.Write(3f));
-            Assert.Equal(60, NoticesTo(Other).Count);
+            AddOtherPeer(playerId: 0L, character: false);
+            for (int i = 0; i < 61; i++) Ask(OtherPeer, lift.RootId, "DP_LiftCmd", "speed", p => p.Write(3f));
+            Assert.Equal(60, NoticesTo(OtherPeer).Count);
             Ask(Self, lift.RootId, "DP_LiftCmd", "fly");
             Assert.Single(Host.NewMessages());
             Host.Wait(1.05f);
-            Ask(Other, lift.RootId, "DP_LiftCmd", "speed", p => p.Write(3f));
-            Assert.Equal(61, NoticesTo(Other).Count);
+            Ask(OtherPeer, lift.RootId, "DP_LiftCmd", "speed", p => p.Write(3f));
+            Assert.Equal(61, NoticesTo(OtherPeer).Count);
         }
 
         [Fact]
         public void ALockedLiftRefusesEditsButTravelsAndAnOwnerlessOneAsksForAVisit()
         {
-            var lift = PlaceLift();
+            var lift = PlaceLift(Spot);
             var zdo = Zdo(lift);
             var top = new LiftFloor("Top", 4f);
             zdo.Set(LiftPlatform.KFloors, LiftFloors.Serialize(new List<LiftFloor> { new LiftFloor("Ground", 0f), top }));
             zdo.Set(LiftPlatform.KBuild, false);
             zdo.Set(LiftPlatform.KLocked, true);
-            AddPeer(Other, OtherPlayer);
+            AddOtherPeer();
 
-            Ask(Other, lift.RootId, "DP_LiftCmd", "speed", p => p.Write(3f));
-            Assert.Equal(new[] { "This lift is locked by its builder." }, NoticesTo(Other));
+            Ask(OtherPeer, lift.RootId, "DP_LiftCmd", "speed", p => p.Write(3f));
+            Assert.Equal(new[] { "This lift is locked by its builder." }, NoticesTo(OtherPeer));
             Assert.Equal(2f, zdo.GetFloat(LiftPlatform.KSpeed, 0f));
-            Ask(Other, lift.RootId, "DP_LiftCmd", "goto", p => p.Write(top.Id));
+            Ask(OtherPeer, lift.RootId, "DP_LiftCmd", "goto", p => p.Write(top.Id));
             Assert.True(lift.Moving);
-            Assert.Contains(Sent, s => s.Target == Other && s.Method == "DP_LiftMsg" && (string)s.Args[0] == "Lift travelling to Top.");
+            Assert.Contains(Sent, s => s.Target == OtherPeer && s.Method == "DP_LiftMsg" && (string)s.Args[0] == "Lift travelling to Top.");
 
             zdo.SetOwner(0L);
-            Ask(Other, lift.RootId, "DP_LiftCmd", "goto", p => p.Write("ground"));
-            Assert.Equal("Visit the structure so its owner can receive this change.", NoticesTo(Other).Last());
+            Ask(OtherPeer, lift.RootId, "DP_LiftCmd", "goto", p => p.Write("ground"));
+            Assert.Equal("Visit the structure so its owner can receive this change.", NoticesTo(OtherPeer).Last());
         }
 
         [Fact]
         public void OwnersTakeEnvelopesAndPlayersNoticesOnlyFromTheServer()
         {
-            var lift = PlaceLift();
+            var lift = PlaceLift(Spot);
             var zdo = Zdo(lift);
             ZPackage Envelope(long caller, long player)
             {
@@ -152,14 +132,14 @@ namespace DynamicPlatforms.Tests
                 envelope.Write(Body("speed", p => p.Write(3f)).GetArray());
                 return envelope;
             }
-            ZRoutedRpc.instance.InvokeAs(Other, Self, lift.RootId, "DP_LiftCmd", Envelope(Other, OtherPlayer));
-            ZRoutedRpc.instance.InvokeAs(Self, Self, lift.RootId, "DP_LiftCmd", Envelope(Other, 0L));
+            ZRoutedRpc.instance.InvokeAs(OtherPeer, Self, lift.RootId, "DP_LiftCmd", Envelope(OtherPeer, OtherPlayerId));
+            ZRoutedRpc.instance.InvokeAs(Self, Self, lift.RootId, "DP_LiftCmd", Envelope(OtherPeer, 0L));
             Assert.Equal(2f, zdo.GetFloat(LiftPlatform.KSpeed, 0f));
-            ZRoutedRpc.instance.InvokeAs(Self, Self, lift.RootId, "DP_LiftCmd", Envelope(Other, OtherPlayer));
+            ZRoutedRpc.instance.InvokeAs(Self, Self, lift.RootId, "DP_LiftCmd", Envelope(OtherPeer, OtherPlayerId));
             Assert.Equal(3f, zdo.GetFloat(LiftPlatform.KSpeed, 0f));
 
             Host.NewMessages();
-            ZRoutedRpc.instance.InvokeAs(Other, Self, ZDOID.None, Notice, "forged");
+            ZRoutedRpc.instance.InvokeAs(OtherPeer, Self, ZDOID.None, AuthorityNotice, "forged");
             Assert.Empty(Host.NewMessages());
         }
     }

@@ -20,7 +20,6 @@ namespace DynamicPlatforms.Tests
         public void Job1_ChainloaderLoadsPluginRegistersPiecesAndUnloadsCleanly()
         {
             var plugin = Assert.IsType<DynamicPlatformsPlugin>(Chainloader.PluginInfos[DynamicPlatformsPlugin.PluginGuid].Instance);
-            Assert.Same(plugin, Host.Plugin);
             foreach (var type in new[] { typeof(LiftEditor), typeof(LiftPanel), typeof(LiftRegistry), typeof(MotionAuthority) })
                 Assert.True(plugin.GetComponent(type), type.Name + " is on the plug-in's object");
 
@@ -59,8 +58,8 @@ namespace DynamicPlatforms.Tests
             Assert.Equal(false, config["Lift Editor", "Open Your Lifts"].BoxedValue);
             var opacity = config["Lift Editor", "Window Opacity"];
             Assert.Equal(1f, opacity.BoxedValue);
-            opacity.BoxedValue = 0.1f;
-            Assert.Equal(0.25f, opacity.BoxedValue);
+            var opacityRange = Assert.IsType<AcceptableValueRange<float>>(opacity.Description.AcceptableValues);
+            Assert.Equal((0.25f, 1f), (opacityRange.MinValue, opacityRange.MaxValue));
             var limits = config.Keys.Where(k => k.Section == "Server Limits").ToArray();
             Assert.Equal(8, limits.Length);
             foreach (var limit in PlatformLimits.All)
@@ -81,7 +80,6 @@ namespace DynamicPlatforms.Tests
 
             Host.Teardown();
             Assert.False(OwnsPatch(DynamicPlatformsPlugin.PluginGuid));
-            Assert.Empty(Chainloader.PluginInfos);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.RegularExpressions;
 using StandInHost;
 using UnityEngine;
 using Xunit;
@@ -13,20 +12,19 @@ namespace DynamicPlatforms.Tests
         [Fact]
         public void Job2_PlacingALiftPlatformGivesItsFrameStateAndHoverText()
         {
-            var spot = new Vector3(0f, 0f, 5f);
-            var ghost = Host.Player.PreviewPiece(LiftPlatform.PrefabName, spot, 30f);
+            var ghost = Host.Player.PreviewPiece(LiftPlatform.PrefabName, Spot, 30f);
             Assert.True(ghost);
-            Assert.Null(ghost.GetComponent<ZNetView>().GetZDO());
+            Assert.Null(Zdo(ghost));
             Assert.True(Has(ghost, "DP_FrameOutline"));
             Host.Player.EndPlacement();
 
-            var placed = Host.Place(LiftPlatform.PrefabName, spot, 30f);
+            var placed = Host.Place(LiftPlatform.PrefabName, Spot, 30f);
             Assert.True(placed);
             var lift = placed.GetComponent<LiftPlatform>();
-            var zdo = placed.GetComponent<ZNetView>().GetZDO();
+            var zdo = Zdo(placed);
             string key = zdo.GetString(LiftPlatform.KKey, "");
             Assert.NotEqual("", key);
-            Assert.Equal(0f, Vector3.Distance(spot, zdo.GetVec3(LiftPlatform.KBase, Vector3.one * 99f)), 3);
+            Assert.Equal(0f, Vector3.Distance(Spot, zdo.GetVec3(LiftPlatform.KBase, Vector3.one * 99f)), 3);
             Assert.Equal(30f, zdo.GetFloat(LiftPlatform.KYaw0, 0f), 2);
             Assert.True(zdo.GetBool(LiftPlatform.KBuild, false));
             Assert.Equal(0, zdo.GetInt(LiftPlatform.KShape, -1));
@@ -40,8 +38,8 @@ namespace DynamicPlatforms.Tests
             Assert.Contains(lift, LiftPlatform.Loaded);
             Assert.Same(lift, LiftPlatform.ByKey[key]);
 
-            Host.Look(spot);
-            Assert.Equal("Lift Platform\nBuild mode\n[P] Lift Editor", Regex.Replace(Host.HoverText, "<[^>]*>", ""));
+            Host.Look(Spot);
+            Assert.Equal("Lift Platform\nBuild mode\n[P] Lift Editor", Plain(Host.HoverText));
             Assert.Empty(EngineLoop.Errors);
         }
     }

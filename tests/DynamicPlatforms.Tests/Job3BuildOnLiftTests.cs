@@ -1,4 +1,3 @@
-using System.Linq;
 using StandInHost;
 using UnityEngine;
 using Xunit;
@@ -7,11 +6,6 @@ namespace DynamicPlatforms.Tests
 {
     public class Job3BuildOnLiftTests : WorldTest
     {
-        static readonly Vector3 Spot = new Vector3(0f, 0f, 5f);
-
-        static LiftPlatform PlaceLift(Vector3 at) => Host.Place(LiftPlatform.PrefabName, at).GetComponent<LiftPlatform>();
-        static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
-
         [Fact]
         public void Job3_PiecesTouchingALiftAttachRefusalsStopAndMembersReturnAfterReload()
         {
@@ -27,14 +21,7 @@ namespace DynamicPlatforms.Tests
             Assert.Equal("", Zdo(beside).GetString(LiftAttachment.KLift, ""));
             Assert.Single(lift.Members);
 
-            Host.NewMessages();
-            var ghost = Host.Player.PreviewPiece("bed", Spot + new Vector3(0f, 0.4f, 0f));
-            Assert.True(ghost);
-            Host.Frames(1);
-            Assert.False(Host.Player.PlacementGhostValid);
-            Host.Player.EndPlacement();
-            Assert.Null(Host.Place("bed", Spot + new Vector3(0f, 0.4f, 0f)));
-            Assert.Contains("centre: Bed can't be built on a lift.", Host.NewMessages());
+            Assert.Equal("centre: Bed can't be built on a lift.", Refused("bed", Spot + new Vector3(0f, 0.4f, 0f)));
 
             var wallId = zdo.m_uid;
             string key = lift.Key;
@@ -60,7 +47,6 @@ namespace DynamicPlatforms.Tests
         }
 
         [Theory]
-        [InlineData("bed", "Bed can't be built on a lift.")]
         [InlineData("portal_wood", "Portal can't be built on a lift.")]
         [InlineData("piece_workbench", "Workbench can't be built on a lift.")]
         [InlineData("Raft", "Raft can't be built on a lift.")]
@@ -76,7 +62,7 @@ namespace DynamicPlatforms.Tests
         public void LiftStateRefusesPlacementUntilItClears()
         {
             var lift = PlaceLift(Spot);
-            var zdo = Zdo(lift.gameObject);
+            var zdo = Zdo(lift);
             var beside = Spot + new Vector3(2.4f, 0f, 0f); // on the ground, touching the lift's edge
 
             PlatformLimits.MaxPieces.Entry.Value = 5f;
@@ -85,8 +71,7 @@ namespace DynamicPlatforms.Tests
             Assert.Equal("centre: This lift already has the maximum of 5 pieces.", Refused("wood_floor", beside));
             PlatformLimits.MaxPieces.Entry.Value = 60f;
 
-            zdo.Set(LiftPlatform.KLocked, true);
-            zdo.Set(ZDOVars.s_creator, Host.Player.GetPlayerID() + 1);
+            LockByAnotherBuilder(lift);
             Assert.Equal("centre: This lift is locked by its builder.", Refused("wood_floor", beside));
             zdo.Set(LiftPlatform.KLocked, false);
 
@@ -114,7 +99,7 @@ namespace DynamicPlatforms.Tests
             Assert.Equal(outside, Refused("wood_wall", Spot + new Vector3(4.4f, 0f, 0f)));
             Assert.Equal(outside, Refused("wood_wall", Spot + new Vector3(0f, 3f, 0f)));
 
-            Zdo(lift.gameObject).Set(LiftPlatform.KBuild, false);
+            Zdo(lift).Set(LiftPlatform.KBuild, false);
             var world = Host.Place("wood_wall", Spot + new Vector3(-2.4f, 0f, 0f));
             Assert.True(world);
             Assert.Equal("", Zdo(world).GetString(LiftAttachment.KLift, ""));

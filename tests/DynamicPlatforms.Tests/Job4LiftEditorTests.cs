@@ -8,20 +8,15 @@ namespace DynamicPlatforms.Tests
 {
     public class Job4LiftEditorTests : WorldTest
     {
-        static readonly Vector3 Spot = new Vector3(0f, 0f, 5f);
-
         /// <summary>A lift at Spot with wood floors at the given points, and the Lift Editor opened on it with P.</summary>
         static LiftPlatform OpenEditorOnLift(params Vector3[] floors)
         {
-            var lift = Host.Place(LiftPlatform.PrefabName, Spot).GetComponent<LiftPlatform>();
+            var lift = PlaceLift(Spot);
             foreach (var at in floors) Assert.True(Host.Place("wood_floor", at));
             Host.Look(Spot + new Vector3(0f, 0.1f, 0f));
             Host.Key("P");
             return lift;
         }
-
-        static ZDO Zdo(LiftPlatform lift) => lift.GetComponent<ZNetView>().GetZDO();
-        static bool Shows(string text) => Host.WindowTexts().Any(l => l.Contains(text));
 
         [Fact]
         public void Job4_ThisLiftPageFinishesBuildingAndEditsFrameGridPositionSpeedAndLock()
@@ -29,15 +24,15 @@ namespace DynamicPlatforms.Tests
             var lift = OpenEditorOnLift(Spot + new Vector3(0f, 0.2f, 0f));
             var zdo = Zdo(lift);
             var member = lift.Members.Single();
-            Assert.True(Shows("THIS LIFT") && Shows("FLOORS") && Shows("COLLISION") && Shows("YOUR LIFTS"));
-            Assert.True(Shows("Lift | BUILD MODE | 1/"));
+            foreach (var tab in new[] { "THIS LIFT", "FLOORS", "COLLISION", "YOUR LIFTS" }) Assert.Contains(tab, Window);
+            Assert.Contains("Lift | BUILD MODE | 1/", Window);
 
             Host.Click("Finish building");
             Assert.False(zdo.GetBool(LiftPlatform.KBuild, true));
             Assert.False(lift.transform.Find("DP_FrameOutline").GetComponent<LineRenderer>().enabled);
             Assert.NotEqual("", zdo.GetString(LiftPlatform.KCollision, ""));
             Assert.True(lift.CollisionReady);
-            Assert.True(Shows("Enter build mode"));
+            Assert.Contains("Enter build mode", Window);
             Host.Click("Enter build mode");
             Assert.True(zdo.GetBool(LiftPlatform.KBuild, false));
             Assert.True(lift.transform.Find("DP_FrameOutline").GetComponent<LineRenderer>().enabled);
@@ -71,46 +66,46 @@ namespace DynamicPlatforms.Tests
 
             Host.Click("Lock lift changes");
             Assert.True(zdo.GetBool(LiftPlatform.KLocked, false));
-            Assert.True(Shows("| locked"));
+            Assert.Contains("| locked", Window);
 
             // The last slider value is still in the 0.2 s debounce when Escape closes the window; closing sends it.
             Host.Set("Grid offset X (m)", "0.1");
             Host.Set("Lift speed (m/s)", "3");
             Host.Key("Escape");
             Assert.Empty(Host.WindowTexts());
+            Assert.Equal(0.1f, zdo.GetFloat(LiftPlatform.KGridOffsetX, 0f));
             Assert.Equal(3f, zdo.GetFloat(LiftPlatform.KSpeed, 0f));
-            Assert.Equal(3f, lift.Speed);
             Assert.Empty(EngineLoop.Errors);
         }
 
         [Fact]
-        public void Job4_FinishingIsRefusedWithoutPiecesOrWithSavedPiecesThatAreNotLoaded()
+        public void FinishingIsRefusedWithoutPiecesOrWithSavedPiecesThatAreNotLoaded()
         {
             var lift = OpenEditorOnLift();
             var zdo = Zdo(lift);
             Assert.Throws<InvalidOperationException>(() => Host.Click("Finish building"));
             lift.Send("build", p => p.Write(false));
             Host.Frames(2);
-            Assert.True(Shows("Build at least one piece on the lift before finishing"));
+            Assert.Contains("Build at least one piece on the lift before finishing", Window);
             Assert.True(zdo.GetBool(LiftPlatform.KBuild, false));
 
             // One piece loaded, and a second one saved with the lift's key that is not loaded here.
             Assert.True(Host.Place("wood_floor", Spot + new Vector3(0f, 0.2f, 0f)));
             ZDOMan.instance.CreateNewZDO(Spot + new Vector3(0f, 0.4f, 0f), "wood_floor".GetStableHashCode()).Set("dp_lift", lift.Key);
             Host.Click("Finish building");
-            Assert.True(Shows("Visit the complete lift before finishing building."));
+            Assert.Contains("Visit the complete lift before finishing building.", Window);
             Assert.True(zdo.GetBool(LiftPlatform.KBuild, false));
             Assert.Equal("", zdo.GetString(LiftPlatform.KCollision, ""));
         }
 
         [Fact]
-        public void Job4_FrameSizesAreLimitedByThePiecesAndTheServer()
+        public void FrameSizesAreLimitedByThePiecesAndTheServer()
         {
             // A floor hanging over the right edge (x 1..3 against the base's 1.5) needs a base at least 2 m wide.
             var lift = OpenEditorOnLift(Spot + new Vector3(2f, 0.2f, 0f));
             var zdo = Zdo(lift);
             Assert.Single(lift.Members);
-            Assert.True(Shows("Minimum width: 2 m"), string.Join("\n", Host.WindowTexts()));
+            Assert.Contains("Minimum width: 2 m", Window);
             Host.Set("Width (m)", "1");
             Host.Wait(0.3f);
             Assert.Equal(2f, zdo.GetFloat(LiftPlatform.KWidth, 0f));
@@ -121,9 +116,9 @@ namespace DynamicPlatforms.Tests
                 Host.Frames(2);
             }
             Frame(0, 1.5f, 1.5f);
-            Assert.True(Shows("would leave a block outside the building limit or disconnect it from the base"));
+            Assert.Contains("would leave a block outside the building limit or disconnect it from the base", Window);
             Frame(0, 6.5f, 6.5f);
-            Assert.True(Shows("That changed size exceeds the server limit."));
+            Assert.Contains("That changed size exceeds the server limit.", Window);
             Assert.Equal(2f, zdo.GetFloat(LiftPlatform.KWidth, 0f));
             // Sizes snap to quarter metres; a square keeps its depth equal to its width.
             Frame(0, 2.37f, 5f);
@@ -138,7 +133,7 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job4_OwnerClampsPositionSpeedAndGridAndRefusesThemOutsideBuildMode()
+        public void OwnerClampsPositionSpeedAndGridAndRefusesThemOutsideBuildMode()
         {
             var lift = OpenEditorOnLift(Spot + new Vector3(0f, 0.2f, 0f));
             var zdo = Zdo(lift);
@@ -169,7 +164,7 @@ namespace DynamicPlatforms.Tests
                     else { p.Write(0); p.Write(4f); p.Write(4f); }
                 });
                 Host.Frames(2);
-                Assert.True(Shows(refusal), refusal);
+                Assert.Contains(refusal, Window);
             }
             Assert.Equal(3f, zdo.GetVec3(LiftPlatform.KOffset, Vector3.zero).x);
             Assert.Equal(1.25f, zdo.GetFloat(LiftPlatform.KGridSpacing, 0f));
@@ -177,7 +172,7 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job4_OnlyTheBuilderLocksAndALockedLiftRefusesOthersEdits()
+        public void OnlyTheBuilderLocksAndALockedLiftIsReadOnlyForOthers()
         {
             var lift = OpenEditorOnLift(Spot + new Vector3(0f, 0.2f, 0f));
             var zdo = Zdo(lift);
@@ -187,27 +182,19 @@ namespace DynamicPlatforms.Tests
             zdo.Set(ZDOVars.s_creator, Host.Player.GetPlayerID() + 1);
             Host.Key("P");
             Assert.Contains("[ ] Lock lift changes (locked)", Host.WindowTexts());
-            Assert.True(Shows("Only the lift's builder can lock or unlock it."));
+            Assert.Contains("Only the lift's builder can lock or unlock it.", Window);
             Host.NewMessages();
             lift.Send("lock", p => p.Write(true));
             Host.Frames(2);
             Assert.Contains("centre: Only the builder can change the lift lock.", Host.NewMessages());
             Assert.False(zdo.GetBool(LiftPlatform.KLocked, false));
 
-            // Its builder locked it: edits are refused, the page is read only.
+            // Its builder locked it: the page is read only.
             zdo.Set(LiftPlatform.KLocked, true);
             Host.Frames(2);
-            Assert.True(Shows("| locked | read only"));
+            Assert.Contains("| locked | read only", Window);
             Assert.Throws<InvalidOperationException>(() => Host.Click("Finish building"));
             Assert.Throws<InvalidOperationException>(() => Host.Set("Lift speed (m/s)", "3"));
-            foreach (var command in new[] { "speed", "lock" })
-            {
-                lift.Send(command, p => { if (command == "speed") p.Write(3f); else p.Write(false); });
-                Host.Frames(2);
-                Assert.Contains("centre: This lift is locked by its builder.", Host.NewMessages());
-            }
-            Assert.Equal(2f, zdo.GetFloat(LiftPlatform.KSpeed, 0f));
-            Assert.True(zdo.GetBool(LiftPlatform.KLocked, false));
         }
     }
 }

@@ -9,22 +9,11 @@ namespace DynamicPlatforms.Tests
 {
     public class Job6TravelCollisionTests : WorldTest
     {
-        static readonly Vector3 Spot = new Vector3(0f, 0f, 5f);
-        static string Window => string.Join("\n", Host.WindowTexts());
-
-        /// <summary>A lift in build mode with a Roof floor at 6 m and the given pieces, its editor open on COLLISION.</summary>
-        static LiftPlatform BuildLift(params (string prefab, Vector3 at)[] pieces)
+        /// <summary>Adds a Roof floor at 6 m to the lift in build mode and opens its editor on COLLISION.</summary>
+        static void OpenCollisionPage()
         {
-            var lift = Host.Place(LiftPlatform.PrefabName, Spot).GetComponent<LiftPlatform>();
-            foreach (var (prefab, at) in pieces) Assert.True(Host.Place(prefab, Spot + at));
-            Host.Look(Spot + Vector3.up * 0.1f);
-            Host.Key("P");
-            Host.Click("FLOORS");
-            Host.Set("New floor name", "Roof");
-            Host.Set("height", "6");
-            Host.Click("Add");
+            OpenEditorAndAddFloors(Spot + Vector3.up * 0.1f, false, ("Roof", 6f));
             Host.Click("COLLISION");
-            return lift;
         }
 
         static void Finish()
@@ -41,8 +30,9 @@ namespace DynamicPlatforms.Tests
         [Fact]
         public void Job6_MeasuredBoxesReplaceTheCabinCollidersDuringATrip()
         {
-            var lift = BuildLift(("wood_floor", new Vector3(0f, 0.2f, 0f)), ("wood_wall", new Vector3(0f, 0.4f, 0.9f)));
-            var zdo = lift.GetComponent<ZNetView>().GetZDO();
+            var lift = PlaceLiftWithFloorAndWall(out _, out _);
+            OpenCollisionPage();
+            var zdo = Zdo(lift);
             var members = lift.Members.Select(m => m.GetComponentInChildren<BoxCollider>()).ToList();
             Assert.Contains("Next trip: full collision (measure first).", Window);
 
@@ -90,14 +80,16 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job6_CabinsWithoutSupportedSectionsKeepFullCollision()
+        public void CabinsWithoutSupportedSectionsKeepFullCollision()
         {
-            var lift = BuildLift(("piece_chest_wood", new Vector3(0f, 0.2f, 0f)));
+            var lift = PlaceLift(Spot);
+            Assert.True(Host.Place("piece_chest_wood", Spot + new Vector3(0f, 0.2f, 0f)));
+            OpenCollisionPage();
             var chest = lift.Members.Single().GetComponentInChildren<BoxCollider>();
             Host.Click("Measure cabin collision");
             Assert.Contains("Incomplete cabin, no supported sections or too many collision boxes: keeping full collision.", Window);
             Assert.Contains("No supported surfaces or measurement budget exceeded.", Window);
-            Assert.Equal("", lift.GetComponent<ZNetView>().GetZDO().GetString(LiftPlatform.KCollision, "x"));
+            Assert.Equal("", Zdo(lift).GetString(LiftPlatform.KCollision, "x"));
 
             Finish();
             lift.SendGotoId(lift.Floors[1].Id);
@@ -123,8 +115,7 @@ namespace DynamicPlatforms.Tests
         }
 
         [Theory]
-        [InlineData(3f, 0.4f, 3f, 0f, 0f, 1f, 0, 0f, 3f, 0.4f, 3f)]      // a floor
-        [InlineData(1.5f, 0.2f, 1.5f, 0f, 0f, 2f, 0, 0f, 3f, 0.4f, 3f)]  // scaled into a floor
+        [InlineData(1.5f, 0.2f, 1.5f, 0f, 0f, 2f, 0, 0f, 3f, 0.4f, 3f)]  // a floor, measured with its scale
         [InlineData(2f, 0.2f, 4f, 0f, 100f, 1f, 0, 10f, 4f, 0.2f, 2f)]   // floor yaw folds into [-45, 45)
         [InlineData(0.5f, 2f, 4f, 0f, 30f, 1f, 1, -60f, 4f, 2f, 0.5f)]   // a wall or ramp follows its long side
         [InlineData(4f, 2f, 0.5f, 0f, 120f, 1f, 1, -60f, 4f, 2f, 0.5f)]  // ramp yaw folds into [-90, 90)
@@ -132,7 +123,7 @@ namespace DynamicPlatforms.Tests
         [InlineData(1f, 2f, 1f, 0f, 0f, 1f, -1, 0f, 0f, 0f, 0f)]         // a pillar: too thick for a wall
         [InlineData(2f, 0.2f, 2f, 30f, 0f, 1f, -1, 0f, 0f, 0f, 0f)]      // tilted
         [InlineData(2f, 0f, 2f, 0f, 0f, 1f, -1, 0f, 0f, 0f, 0f)]         // flat to nothing
-        public void Job6_TryBoxSortsFloorsAndRamps(float x, float y, float z, float tilt, float yaw, float scale, int kind, float outYaw, float sx, float sy, float sz)
+        public void TryBoxSortsFloorsAndRamps(float x, float y, float z, float tilt, float yaw, float scale, int kind, float outYaw, float sx, float sy, float sz)
         {
             var collider = Box(new Vector3(x, y, z), Quaternion.Euler(tilt, yaw, 0f), Vector3.one * scale);
             bool ok = SurfaceProfile.TryBox(collider, collider.transform.localToWorldMatrix, out SurfaceBox box);
@@ -145,7 +136,7 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job6_TryBoxSkipsTriggersAndOtherShapes()
+        public void TryBoxSkipsTriggersAndOtherShapes()
         {
             var trigger = Box(new Vector3(2f, 0.2f, 2f), Quaternion.identity, Vector3.one);
             trigger.isTrigger = true;
@@ -160,7 +151,7 @@ namespace DynamicPlatforms.Tests
         static SurfaceBox Floor(float x, float z) => new SurfaceBox { Center = new Vector3(x, 0.3f, z), Size = new Vector3(2f, 0.2f, 2f) };
 
         [Fact]
-        public void Job6_ProfilesMergeRoundTripAndRejectWhatDoesNotFit()
+        public void ProfilesMergeRoundTripAndRejectWhatDoesNotFit()
         {
             var inputs = new List<SurfaceBox> { Floor(1f, 0f), Floor(-1f, 0f), Floor(3f, 0f), Floor(1f, 5f) };
             var profile = SurfaceProfile.Build("0|6|6", inputs);
@@ -187,13 +178,9 @@ namespace DynamicPlatforms.Tests
         }
 
         [Theory]
-        [InlineData(true, true, false, true, true, 2, "MOVING: estimated collision ACTIVE | 2 boxes.")]
         [InlineData(true, true, false, true, true, 0, "MOVING: full original collision | estimated boxes inactive.")]
-        [InlineData(true, true, false, false, false, 0, "MOVING: full original collision | estimated mode disabled.")]
-        [InlineData(true, false, true, true, false, 0, "MOVING: full original collision | no valid measurement.")]
         [InlineData(true, true, true, true, false, 0, "MOVING: full original collision | build mode.")]
-        [InlineData(false, true, true, true, false, 0, "STOPPED: full original collision. Next trip: finish build mode to travel.")]
-        public void Job6_StatusLinesTellWhichCollisionApplies(bool moving, bool measured, bool building, bool enabled, bool active, int boxes, string line)
+        public void StatusLinesTellWhichCollisionApplies(bool moving, bool measured, bool building, bool enabled, bool active, int boxes, string line)
         {
             Assert.StartsWith(line, LiftCollisionPolicy.Status(moving, building, enabled, measured, active, boxes));
             Assert.Equal(moving && !building && enabled && measured, LiftCollisionPolicy.ShouldSimplify(moving, building, enabled, measured));

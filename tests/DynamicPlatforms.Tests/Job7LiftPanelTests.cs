@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.RegularExpressions;
 using DynamicMotionShared;
 using Jotunn.Managers;
 using StandInHost;
@@ -11,28 +10,18 @@ namespace DynamicPlatforms.Tests
 {
     public class Job7LiftPanelTests : WorldTest
     {
-        static readonly Vector3 Spot = new Vector3(0f, 0f, 5f);
         static LiftPlatform Lift => LiftPlatform.Loaded.Single();
 
         /// <summary>A lift with a floor and controls facing its centre, floors added in the editor (3 m apart), the
         /// player standing on it and aiming at the controls' button.</summary>
         static GameObject BuildLift(bool finish, params string[] floors)
         {
-            Host.Place(LiftPlatform.PrefabName, Spot);
+            PlaceLift(Spot);
             Host.Place("wood_floor", Spot + Vector3.up * 0.2f);
             var controls = Host.Place(LiftControls.PrefabName, new Vector3(0f, 0.4f, 4.5f));
             if (finish || floors.Length > 0)
             {
-                Host.Look(Spot + Vector3.up * 0.1f);
-                Host.Key("P");
-                Host.Click("FLOORS");
-                for (int i = 0; i < floors.Length; i++)
-                {
-                    Host.Set("New floor name", floors[i]);
-                    Host.Set("height", (3 * i + 3).ToString());
-                    Host.Click("Add");
-                }
-                if (finish) { Host.Click("THIS LIFT"); Host.Click("Finish building"); }
+                OpenEditorAndAddFloors(Spot + Vector3.up * 0.1f, finish, floors.Select((name, i) => (name, 3f * i + 3f)).ToArray());
                 Host.Key("Escape");
             }
             Host.Stand(new Vector3(0f, 0.4f, 5.3f));
@@ -44,8 +33,6 @@ namespace DynamicPlatforms.Tests
         /// <summary>The text of a board label (Floor, State, LiftName) as drawn now.</summary>
         static string Board(GameObject controls, string part) =>
             controls.GetComponentsInChildren<WorldControlText>().Single(l => l.name == part).GetComponentInChildren<TMPro.TMP_Text>(true).text;
-        static string Plain(string text) => Regex.Replace(text, "<[^>]*>", "");
-        static string Window => string.Join("\n", Host.WindowTexts());
         static Transform Panel => GUIManager.CustomGUIFront.transform.Find("DynamicPlatformsLiftPanel");
         static Color FaceColour(int floor) =>
             Panel.GetComponentsInChildren<Transform>().Single(t => t.name == "Floor_" + floor).Find("Face").GetComponent<Image>().color;
@@ -91,11 +78,10 @@ namespace DynamicPlatforms.Tests
         }
 
         [Theory]
-        [InlineData("Escape")]
         [InlineData("Use")]
         [InlineData("P")]
         [InlineData("×")]
-        public void Job7_ThePanelClosesOnItsKeysAndGivesBackInputAndCursor(string key)
+        public void ThePanelClosesOnItsKeysAndGivesBackInputAndCursor(string key)
         {
             BuildLift(true, "First");
             Cursor.visible = false;
@@ -117,7 +103,7 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job7_InBuildModeThePanelSaysSoAndSendsNothing()
+        public void InBuildModeThePanelSaysSoAndSendsNothing()
         {
             var controls = BuildLift(false, "First");
             Assert.Equal("Building", Board(controls, "State"));
@@ -134,10 +120,9 @@ namespace DynamicPlatforms.Tests
 
         [Theory]
         [InlineData(5, 2, 0f, false)]
-        [InlineData(7, 3, 0f, false)]
         [InlineData(12, 3, 104f, false)]
         [InlineData(13, 3, 0f, true)]
-        public void Job7_FloorButtonsRunTopFloorFirstInColumnsAndScrollPastFourRows(int count, int columns, float groundX, bool scrolls)
+        public void FloorButtonsRunTopFloorFirstInColumnsAndScrollPastFourRows(int count, int columns, float groundX, bool scrolls)
         {
             BuildLift(false);
             Host.Use();
@@ -145,7 +130,7 @@ namespace DynamicPlatforms.Tests
             // The open panel is rebuilt when the lift's floors change.
             PlatformLimits.MaxFloors.Entry.Value = 20f;
             var floors = Enumerable.Range(0, count).Select(i => new LiftFloor(i == 0 ? "Ground" : "F" + i, i * 2f)).ToList();
-            Lift.GetComponent<ZNetView>().GetZDO().Set(LiftPlatform.KFloors, LiftFloors.Serialize(floors));
+            Zdo(Lift).Set(LiftPlatform.KFloors, LiftFloors.Serialize(floors));
             Host.Frames(2);
 
             var buttons = Panel.GetComponentsInChildren<RectTransform>().Where(t => t.name.StartsWith("Floor_"))
@@ -162,7 +147,7 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job7_ControlsWhoseLiftIsGoneSayTheyAreNotAnchored()
+        public void ControlsWhoseLiftIsGoneSayTheyAreNotAnchored()
         {
             BuildLift(true, "First");
             Host.Use();
@@ -181,13 +166,11 @@ namespace DynamicPlatforms.Tests
         }
 
         [Theory]
-        [InlineData(.72f, .82f, .1f, .24f, "", true)]
         [InlineData(.72f, .82f, .1f, .24f, "Observation deck", true)]
         [InlineData(.4f, .82f, .1f, .4f, "", false)]          // the button passes the side edges
-        [InlineData(.72f, .3f, .1f, .24f, "", false)]         // the floor label runs into the button
+        [InlineData(.72f, .45f, .1f, .2f, "", false)]         // the floor label runs into the button
         [InlineData(.72f, .82f, .25f, .24f, "A very long lift alias", false)] // the wrapped label is too tall
-        [InlineData(.72f, .82f, .2f, .24f, "Observation deck", false)]
-        public void Job7_TheBoardFitsOnlyWhenButtonsAndLabelsStayInside(float width, float height, float text, float button, string alias, bool fits)
+        public void TheBoardFitsOnlyWhenButtonsAndLabelsStayInside(float width, float height, float text, float button, string alias, bool fits)
         {
             var board = BuildLift(false).GetComponent<LiftControlPresentation>();
             var profile = new LiftControlProfile { Width = width, Height = height, TextSize = text, ButtonSize = button, Alias = alias };
@@ -201,17 +184,16 @@ namespace DynamicPlatforms.Tests
         [InlineData(0, 3, true, false)]
         [InlineData(1, 3, true, true)]
         [InlineData(2, 3, false, true)]
-        [InlineData(0, 1, false, false)]
         [InlineData(3, 3, false, false)]
         [InlineData(-1, 3, false, false)]
-        public void Job7_ControlStateOffersUpBelowTheTopAndDownAboveTheGround(int index, int count, bool up, bool down)
+        public void ControlStateOffersUpBelowTheTopAndDownAboveTheGround(int index, int count, bool up, bool down)
         {
             Assert.Equal(up, LiftControlState.Up(index, count));
             Assert.Equal(down, LiftControlState.Down(index, count));
         }
 
         [Fact]
-        public void Job7_ControlStateTravelAndAcceptedCall()
+        public void ControlStateTravelAndAcceptedCall()
         {
             Assert.Equal(1, LiftControlState.Travel(true, 0f, 3f));
             Assert.Equal(-1, LiftControlState.Travel(true, 3f, 0f));

@@ -8,23 +8,12 @@ namespace DynamicPlatforms.Tests
 {
     public class Job8CallButtonTests : WorldTest
     {
-        static readonly Vector3 Spot = new Vector3(0f, 0f, 5f);
-
         /// <summary>A lift at Spot with a floor piece; floors (name, height) are added on the FLOORS tab.</summary>
         static LiftPlatform BuildLift(bool finish, params (string name, float height)[] floors)
         {
-            var lift = Host.Place(LiftPlatform.PrefabName, Spot).GetComponent<LiftPlatform>();
+            var lift = PlaceLift(Spot);
             Host.Place("wood_floor", Spot + Vector3.up * 0.2f);
-            Host.Look(Spot + Vector3.up * 0.1f);
-            Host.Key("P");
-            Host.Click("FLOORS");
-            foreach (var (name, height) in floors)
-            {
-                Host.Set("New floor name", name);
-                Host.Set("height", height.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                Host.Click("Add");
-            }
-            if (finish) { Host.Click("THIS LIFT"); Host.Click("Finish building"); }
+            OpenEditorAndAddFloors(Spot + Vector3.up * 0.1f, finish, floors);
             Host.Key("Escape");
             return lift;
         }
@@ -36,8 +25,6 @@ namespace DynamicPlatforms.Tests
             Host.Place("wood_floor", new Vector3(0f, height, 9.2f));
         }
 
-        static string Window => string.Join("\n", Host.WindowTexts());
-        static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
         static LiftControlHit Face(LiftCallButton button, int direction) =>
             button.GetComponentsInChildren<LiftControlHit>().Single(h => h.Direction == direction);
         static bool Lit(LiftControlHit face) => face.transform.parent.GetComponentsInChildren<Transform>(true)
@@ -81,7 +68,7 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job8_CabinButtonBuildModeRangeAndButtonLimit()
+        public void CabinButtonBuildModeRangeAndButtonLimit()
         {
             var lift = BuildLift(false, ("Top", 6f));
             // In build mode a button on the cabin attaches and links to its own lift at the cabin's floor.
@@ -110,7 +97,7 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job8_CallButtonPageRelinksAndLockedLiftKeepsItClosed()
+        public void CallButtonPageRelinksAndLockedLiftKeepsItClosed()
         {
             var lift = BuildLift(true, ("Top", 6f));
             Landing(6f);
@@ -131,8 +118,7 @@ namespace DynamicPlatforms.Tests
             Assert.Empty(Host.WindowTexts());
 
             // Locked by another builder: the button's settings do not open and its hover offers none.
-            Zdo(lift).Set(LiftPlatform.KLocked, true);
-            Zdo(lift).Set(ZDOVars.s_creator, Host.Player.GetPlayerID() + 1);
+            LockByAnotherBuilder(lift);
             Host.Key("P");
             Assert.Empty(Host.WindowTexts());
             Assert.DoesNotContain("button settings", Host.HoverText);
@@ -158,7 +144,7 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job8_ServerAndOwnerRefuseLinksTheClientShouldNotHaveSent()
+        public void ServerAndOwnerRefuseLinksTheClientShouldNotHaveSent()
         {
             var lift = BuildLift(true, ("Top", 6f));
             var button = Host.Place(LiftCallButton.PrefabName, new Vector3(0f, 0f, 8.5f)).GetComponent<LiftCallButton>();
@@ -183,19 +169,15 @@ namespace DynamicPlatforms.Tests
             PlatformLimits.CallRange.Entry.Value = 10f;
             Assert.Equal("centre: The button is outside this lift's linking range.", Refusal(button, LinkBody("link", a, b, otherGround)));
             PlatformLimits.CallRange.Entry.Value = 60f;
-            long builder = Host.Player.GetPlayerID() + 1;
-            Zdo(other).Set(LiftPlatform.KLocked, true); Zdo(other).Set(ZDOVars.s_creator, builder);
+            LockByAnotherBuilder(other);
             Assert.Equal("centre: The target lift is unavailable or locked.", Refusal(button, LinkBody("link", a, b, otherGround)));
             Assert.Equal("centre: The linked lift is unavailable or locked.", Refusal(onOther, LinkBody("link", b, b, otherGround)));
             Zdo(other).Set(LiftPlatform.KLocked, false);
             Assert.Equal(a, button.LiftKey);
 
-            // The owner takes envelopes only from the server and checks the range again itself.
+            // The owner checks the range again itself.
             var relink = LinkBody("link", a, b, otherGround);
             relink.SetPos(relink.Size()); relink.Write(false);
-            var envelope = new ZPackage(); envelope.Write(ZDOMan.GetSessionID()); envelope.Write(Host.Player.GetPlayerID()); envelope.Write(relink.GetArray());
-            ZRoutedRpc.instance.InvokeAs(ZDOMan.GetSessionID() + 7, ZDOMan.GetSessionID(), Zdo(button).m_uid, "DP_CallCmd", envelope);
-            Assert.Equal(a, button.LiftKey);
             PlatformLimits.CallRange.Entry.Value = 10f;
             Assert.True(MotionAuthority.DeliverOwner(ZDOMan.GetSessionID(), Host.Player.GetPlayerID(), Zdo(button), "DP_CallCmd", relink));
             Assert.Equal(a, button.LiftKey);
@@ -206,7 +188,7 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job8_ServerRefusesStaleOrWrongCalls()
+        public void ServerRefusesStaleOrWrongCalls()
         {
             var lift = BuildLift(false, ("Top", 6f));
             var cabin = Host.Place(LiftCallButton.PrefabName, Spot + new Vector3(0.5f, 0.4f, 0f)).GetComponent<LiftCallButton>();

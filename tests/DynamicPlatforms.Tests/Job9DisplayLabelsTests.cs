@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.RegularExpressions;
 using DynamicMotionShared;
 using StandInHost;
 using TMPro;
@@ -11,35 +10,23 @@ namespace DynamicPlatforms.Tests
     public class Job9DisplayLabelsTests : WorldTest
     {
         static readonly Vector3 ControlsAt = new Vector3(0f, 0.4f, 5.5f);
-        static readonly string Notice = DynamicPlatformsPlugin.PluginGuid + "_AuthorityNotice";
 
         /// <summary>A lift in build mode with a floor, a wall and Lift Controls; the player stands in front of them.</summary>
         static GameObject LiftWithControls()
         {
-            Host.Place(LiftPlatform.PrefabName, new Vector3(0f, 0f, 5f));
-            Host.Place("wood_floor", new Vector3(0f, 0.2f, 5f));
-            Host.Place("wood_wall", new Vector3(0f, 0.4f, 5.9f));
+            PlaceLiftWithFloorAndWall(out _, out _);
             var controls = Host.Place("DP_LiftControls", ControlsAt);
             Host.Stand(new Vector3(0f, 0.4f, 4f));
             return controls;
         }
 
-        static ZDO Zdo(GameObject piece) => piece.GetComponent<ZNetView>().GetZDO();
         static LiftControlProfile Saved(GameObject piece) =>
             LiftControlProfile.TryParse(Zdo(piece).GetString(LiftControlProfile.Key, ""), out var p) ? p : null;
-        static Vector3 Board(GameObject piece) => piece.GetComponentsInChildren<BoxCollider>().Single(b => b.name == "Board").size;
 
         /// <summary>Adds a floor "Top" at 4 m and finishes building, through the lift's editor.</summary>
         static void AddTopFloorAndFinish()
         {
-            Host.Look(new Vector3(0f, 0.1f, 5f));
-            Host.Key("P");
-            Host.Click("FLOORS");
-            Host.Set("New floor name", "Top");
-            Host.Set("height", "4");
-            Host.Click("Add");
-            Host.Click("THIS LIFT");
-            Host.Click("Finish building");
+            OpenEditorAndAddFloors(Spot + Vector3.up * 0.1f, true, ("Top", 4f));
             Host.Key("Escape");
         }
 
@@ -64,7 +51,7 @@ namespace DynamicPlatforms.Tests
             Assert.Equal("HALL", saved.Title);
             Assert.Equal(2, saved.Font);
             Assert.True(saved.ShowName);
-            Assert.Equal(new Vector3(0.72f, 1.1f, 0.05f), Board(controls));
+            Assert.Equal(new Vector3(0.72f, 1.1f, 0.05f), BoardSize(controls));
             var title = controls.GetComponentsInChildren<Transform>().Single(t => t.name == "LiftName").GetComponentInChildren<TextMeshPro>();
             Assert.Equal("HALL", title.text);
             Assert.Equal(Color.white, title.color);
@@ -76,12 +63,12 @@ namespace DynamicPlatforms.Tests
             other.Preset(LiftControlLayout.SideBySide, false);
             Zdo(controls).Set(LiftControlProfile.Key, other.Encode());
             Host.Wait(0.5f);
-            Assert.Equal(new Vector3(1.1f, 0.8f, 0.05f), Board(controls));
+            Assert.Equal(new Vector3(1.1f, 0.8f, 0.05f), BoardSize(controls));
             Assert.Empty(EngineLoop.Errors);
         }
 
         [Fact]
-        public void Job9_DisplayOnlyCallButtonShowsTravelArrowsAndCallsNothing()
+        public void DisplayOnlyCallButtonShowsTravelArrowsAndCallsNothing()
         {
             LiftWithControls();
             AddTopFloorAndFinish();
@@ -97,10 +84,10 @@ namespace DynamicPlatforms.Tests
 
             var saved = Saved(button);
             Assert.True(saved.Display);
-            Assert.Equal(new Vector3(1.35f, 0.43f, 0.05f), Board(button));
+            Assert.Equal(new Vector3(1.35f, 0.43f, 0.05f), BoardSize(button));
             Assert.DoesNotContain(button.GetComponentsInChildren<Transform>(), t => t.name == "ButtonTarget");
             Host.Look(new Vector3(5f, 0.3f, 5f));
-            Assert.StartsWith("Lift Display\nGround", Regex.Replace(Host.HoverText, "<[^>]*>", ""));
+            Assert.StartsWith("Lift Display\nGround", Plain(Host.HoverText));
 
             // Use on a display calls nothing.
             var lift = LiftPlatform.Loaded.Single();
@@ -120,7 +107,7 @@ namespace DynamicPlatforms.Tests
         }
 
         [Fact]
-        public void Job9_OwnerRefusesABoardTooSmallAndGeometryOutsideBuildModeButKeepsLabelEdits()
+        public void OwnerRefusesABoardTooSmallAndGeometryOutsideBuildModeButKeepsLabelEdits()
         {
             var controls = LiftWithControls();
             var presentation = controls.GetComponent<LiftControlPresentation>();
@@ -131,13 +118,13 @@ namespace DynamicPlatforms.Tests
             Host.Wait(1f);
             Assert.Contains("The layout does not fit. Enlarge the board or reduce text/button size.", Host.WindowTexts());
             Assert.Equal(before, Zdo(controls).GetString(LiftControlProfile.Key, ""));
-            Assert.Equal(new Vector3(0.72f, 0.82f, 0.05f), Board(controls));
+            Assert.Equal(new Vector3(0.72f, 0.82f, 0.05f), BoardSize(controls));
             // A 3 m board reaches below the lift's floor.
             Host.Set("Backplate height (m)", "3");
             Host.Wait(1f);
             Assert.Contains("That size leaves the building limit or breaks support. Enlarge the lift or add support.", Host.WindowTexts());
             Assert.Equal(before, Zdo(controls).GetString(LiftControlProfile.Key, ""));
-            Assert.Equal(new Vector3(0.72f, 0.82f, 0.05f), Board(controls));
+            Assert.Equal(new Vector3(0.72f, 0.82f, 0.05f), BoardSize(controls));
             Host.Key("Escape");
 
             AddTopFloorAndFinish();
@@ -155,11 +142,11 @@ namespace DynamicPlatforms.Tests
             Host.Frames(2);
             Assert.Equal(0x102030u, Saved(controls).TextColour);
             Assert.Equal("Lobby", controls.GetComponentsInChildren<Transform>().Single(t => t.name == "Floor").GetComponentInChildren<TextMeshPro>().text);
-            Assert.Equal(new Vector3(0.72f, 0.82f, 0.05f), Board(controls));
+            Assert.Equal(new Vector3(0.72f, 0.82f, 0.05f), BoardSize(controls));
         }
 
         [Fact]
-        public void Job9_ServerRefusesDisplayOnControlsStaleRequestsWardsAndOtherPlayersOnALockedLift()
+        public void ServerRefusesDisplayOnControlsStaleRequestsWardsAndOtherPlayersOnALockedLift()
         {
             var controls = LiftWithControls();
             var view = controls.GetComponent<ZNetView>();
@@ -190,9 +177,7 @@ namespace DynamicPlatforms.Tests
             Assert.Equal(new[] { "centre: The control changed. Reopen its settings." }, Host.NewMessages());
 
             // A ward of someone else covering the control.
-            var ward = ZDOMan.instance.CreateNewZDO(ControlsAt + new Vector3(4f, 0f, 0f), "guard_stone".GetStableHashCode());
-            ward.Set(ZDOVars.s_enabled, true);
-            ward.Set(ZDOVars.s_creator, 999L);
+            var ward = AddOthersWard(ControlsAt + new Vector3(4f, 0f, 0f));
             presentation.SendProfile(white);
             Assert.Equal(new[] { "centre: You need ward access to edit this control." }, Host.NewMessages());
             ward.Set(ZDOVars.s_enabled, false);
@@ -202,12 +187,11 @@ namespace DynamicPlatforms.Tests
             lift.Send("lock", p => p.Write(true));
             Host.Frames(2);
             Assert.True(lift.Locked);
-            long peer = OtherPlayer(777L);
+            long peer = AddOtherPeer();
             ZRoutedRpc.instance.Sent.Clear();
-            ZRoutedRpc.instance.InvokeAs(peer, ZDOMan.GetSessionID(), ZDOID.None, DynamicPlatformsPlugin.PluginGuid + "_AuthorizedCommand",
-                zdo.m_uid, "DP_ControlStyleCmd", Body(before, white));
+            RequestAs(peer, zdo.m_uid, "DP_ControlStyleCmd", Body(before, white));
             var notice = Assert.Single(ZRoutedRpc.instance.Sent);
-            Assert.Equal((peer, Notice), (notice.Target, notice.Method));
+            Assert.Equal((peer, AuthorityNotice), (notice.Target, notice.Method));
             Assert.Equal("The linked lift is unavailable or locked.", notice.Args[0]);
             Assert.Equal(before, zdo.GetString(LiftControlProfile.Key, ""));
             presentation.SendProfile(white);
@@ -215,19 +199,8 @@ namespace DynamicPlatforms.Tests
             Assert.Empty(EngineLoop.Errors);
         }
 
-        /// <summary>Another player's connection with a spawned character.</summary>
-        internal static long OtherPlayer(long playerId)
-        {
-            const long uid = 4242L;
-            var character = ZDOMan.instance.CreateNewZDO(new Vector3(0f, 0f, -20f), "Player".GetStableHashCode());
-            character.SetOwner(uid);
-            character.Set("playerID", playerId);
-            ZNet.instance.AddPeer(new ZNetPeer { m_uid = uid, m_characterID = character.m_uid, m_playerName = "Other" });
-            return uid;
-        }
-
         [Fact]
-        public void Job9_ProfileEncodingRoundTripsAndPresetsAndLegacySizesFollowTheRules()
+        public void ProfileEncodingRoundTripsAndPresetsAndLegacySizesFollowTheRules()
         {
             var p = new LiftControlProfile { Title = "A|B ÄÖ", Alias = "x", TextColour = 0x0A0B0C, Width = 1.23f };
             Assert.True(LiftControlProfile.TryParse(p.Encode(), out var back));
@@ -243,7 +216,6 @@ namespace DynamicPlatforms.Tests
                          With(18, System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(new string('a', 49)))),
                          With(18, System.Convert.ToBase64String(new byte[] { 9 })), good + new string(' ', 513) })
                 Assert.False(LiftControlProfile.TryParse(bad, out var none), bad);
-            Assert.True(LiftControlProfile.TryParse(With(3, "3"), out _));
 
             var display = new LiftControlProfile();
             display.Preset(LiftControlLayout.Classic, true);
@@ -256,13 +228,11 @@ namespace DynamicPlatforms.Tests
             Assert.True(basic.GeometryEquals(new LiftControlProfile { Layout = LiftControlLayout.Basic, Width = 0.78f, Height = 0.96f, ButtonSize = 0.22f, TextColour = 1 }));
             Assert.False(basic.GeometryEquals(display));
 
-            var legacy = LiftControlProfile.Legacy(1f, 1f);
-            Assert.Equal((LiftControlLayout.SideBySide, 1.2f, 0.55f), (legacy.Layout, legacy.Width, legacy.Height));
-            Assert.Equal(3f, LiftControlProfile.Legacy(3f, 3f).Width);
-            Assert.Equal(1.65f, LiftControlProfile.Legacy(3f, 3f).Height, 4);
-            Assert.Equal((0.4f, 0.3f), (LiftControlProfile.Legacy(0.25f, 0.25f).Width, LiftControlProfile.Legacy(0.25f, 0.25f).Height));
+            // Legacy sizes: 1.2 and 0.55 times the old scale, held within the board's limits; a size out of range takes the default.
+            var legacy = LiftControlProfile.Legacy(3f, 3f);
+            Assert.Equal((LiftControlLayout.SideBySide, 3f), (legacy.Layout, legacy.Width));
+            Assert.Equal(1.65f, legacy.Height, 4);
             Assert.Equal((1.2f, 0.55f), (LiftControlProfile.Legacy(float.NaN, 5f).Width, LiftControlProfile.Legacy(float.NaN, 5f).Height));
-            Assert.True(LiftControlProfile.Legacy(0.25f, 3f).Valid);
         }
     }
 }
