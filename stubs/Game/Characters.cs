@@ -263,10 +263,12 @@ public class Player : Humanoid
         {
             m_placementGhost = Instantiate(m_buildPiece.gameObject, AimRay().origin, Quaternion.Euler(0f, m_placeYaw, 0f));
             m_placementGhost.name = m_buildPiece.gameObject.name;
-            m_placementGhost.SetActive(true);
         }
         finally { ZNetView.m_forceDisableInit = false; }
         m_ghostSource = m_buildPiece;
+        // Ghosts live on their own layer so that rays and piece queries pass through them.
+        int ghostLayer = LayerMask.NameToLayer("ghost");
+        foreach (var part in m_placementGhost.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = ghostLayer;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -278,9 +280,6 @@ public class Player : Humanoid
             return;
         }
         if (!m_placementGhost || m_ghostSource != m_buildPiece) SetupPlacementGhost();
-        // Ghosts live on their own layer so that rays and piece queries pass through them.
-        int ghostLayer = LayerMask.NameToLayer("ghost");
-        foreach (var part in m_placementGhost.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = ghostLayer;
         if (!PieceRayTest(out Vector3 point, out Vector3 normal, out Piece onPiece, out Collider surface, false))
         {
             m_placementStatus = PlacementStatus.NoRayHits;
@@ -332,7 +331,6 @@ public class Player : Humanoid
     private void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
     {
         var placed = Instantiate(piece.gameObject, pos, rot);
-        placed.SetActive(true);
         m_lastPlaced = placed;
         var newPiece = placed.GetComponent<Piece>();
         if (newPiece) newPiece.SetCreator(GetPlayerID());

@@ -33,8 +33,7 @@ public static class GameWorld
 
     static Player SpawnPlayer(ZNetScene scene, long playerID)
     {
-        var go = UnityEngine.Object.Instantiate(scene.GetPrefab("Player"), Vector3.zero, Quaternion.identity);
-        go.SetActive(true);
+        var go = Spawn("Player", Vector3.zero);
         var player = go.GetComponent<Player>();
         go.GetComponent<ZNetView>().GetZDO().Set("playerID", playerID);
         Player.m_localPlayer = player;
@@ -48,9 +47,7 @@ public static class GameWorld
     {
         var prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(prefabName) : null;
         if (!prefab) return null;
-        var go = UnityEngine.Object.Instantiate(prefab, position, Quaternion.Euler(0f, yaw, 0f));
-        go.SetActive(true);
-        return go;
+        return UnityEngine.Object.Instantiate(prefab, position, Quaternion.Euler(0f, yaw, 0f));
     }
 
     /// <summary>

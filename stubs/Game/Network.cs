@@ -161,7 +161,7 @@ public class ZDOMan
         return found;
     }
 
-    /// <summary>What is sent to a peer; the host calls it when it syncs (kept for patches).</summary>
+    /// <summary>What a sync to a peer would carry; nothing syncs in the stand-in, it is here for the plug-in's patch.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CreateSyncList(ZDOPeer peer, List<ZDO> toSync)
     {
@@ -190,7 +190,7 @@ public class ZNet : MonoBehaviour
     void Awake()
     {
         instance = this;
-        new ZDOMan(Math.Abs(Guid.NewGuid().GetHashCode()) + 1L);
+        new ZDOMan((Guid.NewGuid().GetHashCode() & 0x7fffffff) + 1L);
         new ZRoutedRpc(true);
     }
 
@@ -218,23 +218,18 @@ public class ZPackage
     public ZPackage(byte[] data) : this() { writer.Write(data); stream.Position = 0; }
 
     public void Write(int value) => writer.Write(value);
-    public void Write(uint value) => writer.Write(value);
     public void Write(long value) => writer.Write(value);
     public void Write(float value) => writer.Write(value);
-    public void Write(double value) => writer.Write(value);
     public void Write(bool value) => writer.Write(value);
     public void Write(string value) => writer.Write(value ?? "");
     public void Write(byte[] value) { writer.Write(value.Length); writer.Write(value); }
     public void Write(ZDOID value) { writer.Write(value.UserID); writer.Write(value.ID); }
     public void Write(Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
-    public void Write(Quaternion value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); writer.Write(value.w); }
     public void Write(ZPackage value) => Write(value.GetArray());
 
     public int ReadInt() => reader.ReadInt32();
-    public uint ReadUInt() => reader.ReadUInt32();
     public long ReadLong() => reader.ReadInt64();
     public float ReadSingle() => reader.ReadSingle();
-    public double ReadDouble() => reader.ReadDouble();
     public bool ReadBool() => reader.ReadBoolean();
     public string ReadString() => reader.ReadString();
     public byte[] ReadByteArray()
@@ -245,7 +240,6 @@ public class ZPackage
     }
     public ZDOID ReadZDOID() => new ZDOID(reader.ReadInt64(), reader.ReadUInt32());
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public int Size() { writer.Flush(); return (int)stream.Length; }
@@ -257,16 +251,13 @@ public class ZPackage
         switch (value)
         {
             case int v: Write(v); break;
-            case uint v: Write(v); break;
             case long v: Write(v); break;
             case float v: Write(v); break;
-            case double v: Write(v); break;
             case bool v: Write(v); break;
             case string v: Write(v); break;
             case byte[] v: Write(v); break;
             case ZDOID v: Write(v); break;
             case Vector3 v: Write(v); break;
-            case Quaternion v: Write(v); break;
             case ZPackage v: Write(v); break;
             default: throw new ArgumentException("Cannot send a value of type " + value?.GetType());
         }
@@ -275,16 +266,13 @@ public class ZPackage
     internal object ReadValue(Type type)
     {
         if (type == typeof(int)) return ReadInt();
-        if (type == typeof(uint)) return ReadUInt();
         if (type == typeof(long)) return ReadLong();
         if (type == typeof(float)) return ReadSingle();
-        if (type == typeof(double)) return ReadDouble();
         if (type == typeof(bool)) return ReadBool();
         if (type == typeof(string)) return ReadString();
         if (type == typeof(byte[])) return ReadByteArray();
         if (type == typeof(ZDOID)) return ReadZDOID();
         if (type == typeof(Vector3)) return ReadVector3();
-        if (type == typeof(Quaternion)) return ReadQuaternion();
         if (type == typeof(ZPackage)) return ReadPackage();
         throw new ArgumentException("Cannot receive a value of type " + type);
     }
@@ -340,7 +328,7 @@ public class ZRoutedRpc
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> handler) => table.Add(name, handler);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private long GetServerPeerID() => server ? ZDOMan.GetSessionID() : 0L;
+    private long GetServerPeerID() => ZNet.instance && ZNet.instance.IsServer() ? ZDOMan.GetSessionID() : ZNet.instance?.GetServerPeer()?.m_uid ?? 0L;
 
     public void InvokeRoutedRPC(long targetPeerID, string method, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, method, parameters);
@@ -381,7 +369,6 @@ public class ZNetView : MonoBehaviour
         {
             zdo = initZDO;
             initZDO = null;
-            transform.SetPositionAndRotation(zdo.GetPosition(), zdo.GetRotation());
         }
         else if (ZDOMan.instance != null)
         {
@@ -429,7 +416,6 @@ public class ZNetView : MonoBehaviour
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance { get; private set; }
-    public List<GameObject> m_prefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
@@ -438,7 +424,6 @@ public class ZNetScene : MonoBehaviour
     void Awake()
     {
         instance = this;
-        foreach (var prefab in m_prefabs) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
     void OnDestroy() { if (instance == this) instance = null; }
@@ -446,7 +431,6 @@ public class ZNetScene : MonoBehaviour
     /// <summary>Stand-in only: adds a prefab that saved ZDOs may name.</summary>
     public void Register(GameObject prefab)
     {
-        if (!m_prefabs.Contains(prefab)) m_prefabs.Add(prefab);
         m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
@@ -490,7 +474,7 @@ public class ZNetScene : MonoBehaviour
             var prefab = GetPrefab(zdo.GetPrefab());
             if (!prefab) continue;
             ZNetView.initZDO = zdo;
-            try { UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()).SetActive(true); }
+            try { UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); }
             finally { ZNetView.initZDO = null; }
         }
     }

@@ -360,13 +360,15 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 
     public bool IsEnabled() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled, false);
 
-    bool IsPermitted(long playerID)
+    bool IsPermitted(long playerID) => m_piece && m_piece.GetCreator() == playerID || Permitted().Contains(playerID);
+
+    List<long> Permitted()
     {
         var zdo = m_nview.GetZDO();
-        if (m_piece && m_piece.GetCreator() == playerID) return true;
+        var permitted = new List<long>();
         int count = zdo.GetInt(ZDOVars.s_permitted, 0);
-        for (int i = 0; i < count; i++) if (zdo.GetLong("pu_id" + i, 0L) == playerID) return true;
-        return false;
+        for (int i = 0; i < count; i++) permitted.Add(zdo.GetLong("pu_id" + i, 0L));
+        return permitted;
     }
 
     bool Covers(Vector3 point, float radius)
@@ -395,9 +397,7 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
             zdo.Set(ZDOVars.s_enabled, !IsEnabled());
             return true;
         }
-        var permitted = new List<long>();
-        int count = zdo.GetInt(ZDOVars.s_permitted, 0);
-        for (int i = 0; i < count; i++) permitted.Add(zdo.GetLong("pu_id" + i, 0L));
+        var permitted = Permitted();
         if (!permitted.Remove(id)) permitted.Add(id);
         zdo.Set(ZDOVars.s_permitted, permitted.Count);
         for (int i = 0; i < permitted.Count; i++) zdo.Set("pu_id" + i, permitted[i]);

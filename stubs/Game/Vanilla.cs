@@ -5,9 +5,11 @@ using UnityEngine;
 
 public static class VanillaPrefabs
 {
+    static GameObject holder;
     /// <summary>Builds the prefabs (new ones on every call; the world registers them in its scene).</summary>
     public static List<GameObject> Create()
     {
+        holder = null;
         var material = new Material(Shader.Find("Sprites/Default")) { name = "wood" };
         var wood = Item("Wood", "$item_wood", material);
         var pieces = new List<GameObject>
@@ -31,7 +33,8 @@ public static class VanillaPrefabs
     static GameObject Root(string name, string layer)
     {
         var root = new GameObject(name);
-        root.SetActive(false);
+        if (!holder) { holder = new GameObject("_Prefabs"); holder.SetActive(false); }
+        root.transform.SetParent(holder.transform, false);
         root.layer = LayerMask.NameToLayer(layer);
         return root;
     }

@@ -83,7 +83,7 @@ namespace StandInHost
         }
 
         /// <summary>Presses Use for one frame: the player uses what it looks at, as the game does.</summary>
-        public static void Use() { ZInput.Press("Use"); Frames(2); }
+        public static void Use() => Key("Use");
 
         /// <summary>Removes what the player looks at with the hammer; false when refused.</summary>
         public static bool Remove() { bool removed = Me.RemoveHovered(); Frames(2); return removed; }

@@ -151,31 +151,18 @@ namespace UnityEngine
         {
             if (info.Kind != JsonTypeInfoKind.Object) return;
             info.Properties.Clear();
-            bool unityStruct = info.Type.IsValueType && info.Type.Namespace == "UnityEngine";
             var fields = new List<FieldInfo>();
             for (var t = info.Type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
                 fields.InsertRange(0, t.GetFields(InstanceFields | BindingFlags.DeclaredOnly));
             foreach (var field in fields)
             {
-                if (field.IsInitOnly || field.IsNotSerialized || field.IsLiteral) continue;
-                if (!unityStruct && !field.IsPublic && field.GetCustomAttribute<SerializeField>() == null) continue;
-                if (!Serializable(field.FieldType)) continue;
+                if (!Cloner.Serialized(field, false)) continue;
                 var property = info.CreateJsonPropertyInfo(field.FieldType, field.Name);
                 var f = field;
                 property.Get = obj => f.GetValue(obj);
                 property.Set = (obj, value) => f.SetValue(obj, value);
                 info.Properties.Add(property);
             }
-        }
-
-        static bool Serializable(Type type)
-        {
-            if (type.IsPrimitive || type.IsEnum || type == typeof(string)) return true;
-            if (typeof(Object).IsAssignableFrom(type) || typeof(Delegate).IsAssignableFrom(type)) return false;
-            if (type.IsArray) return type.GetArrayRank() == 1 && Serializable(type.GetElementType());
-            if (type.IsGenericType) return type.GetGenericTypeDefinition() == typeof(List<>) && Serializable(type.GetGenericArguments()[0]);
-            if (type.IsValueType) return type.Namespace == "UnityEngine" || type.IsSerializable;
-            return type.IsSerializable;
         }
 
         public static string ToJson(object obj) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), options);

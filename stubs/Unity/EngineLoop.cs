@@ -36,8 +36,6 @@ namespace UnityEngine
 
         /// <summary>Exceptions thrown by callbacks; Unity logs them and goes on, so does this.</summary>
         public static readonly List<Exception> Errors = new List<Exception>();
-        /// <summary>Runs after each fixed step's FixedUpdate calls (physics hooks).</summary>
-        public static event Action FixedStepped;
         /// <summary>Runs at the end of every frame, after destruction (input that lasts one frame ends here).</summary>
         public static event Action FrameEnded;
         /// <summary>Runs while the world is reset, after every object is destroyed, so stand-ins clear their statics.</summary>
@@ -82,7 +80,6 @@ namespace UnityEngine
                 try
                 {
                     foreach (var b in behaviours.ToArray()) if (Running(b) && b.started) Call(b, "FixedUpdate");
-                    try { FixedStepped?.Invoke(); } catch (Exception error) { Debug.LogException(error); }
                     ResumeCoroutines(Phase.Fixed);
                 }
                 finally { Time.inFixed = false; }

@@ -26,7 +26,6 @@ namespace UnityEngine
         internal static readonly List<Object> All = new List<Object>();
         int instanceId = --nextId;
         internal bool destroyed;
-        internal bool destroyPending;
         string objectName = "";
 
         public Object() { All.Add(this); }
@@ -52,7 +51,6 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t)
         {
             if (!Alive(obj)) return;
-            obj.destroyPending = true;
             EngineLoop.QueueDestroy(obj, t);
         }
         public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
@@ -91,7 +89,6 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -276,7 +273,6 @@ namespace UnityEngine
         [SerializeField] internal Vector3 localScaleValue = Vector3.one;
         internal Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
-        public bool hasChanged { get; set; } = true;
 
         internal Transform() { }
 
@@ -302,14 +298,13 @@ namespace UnityEngine
                 }
                 else localScaleValue = scale;
             }
-            hasChanged = true;
             if (gameObject) Lifecycle.Refresh(gameObject);
         }
         static float Div(float a, float b) => Mathf.Abs(b) < 1e-12f ? a : a / b;
 
-        public Vector3 localPosition { get => localPositionValue; set { localPositionValue = value; hasChanged = true; } }
-        public Quaternion localRotation { get => localRotationValue; set { localRotationValue = value.normalized; hasChanged = true; } }
-        public Vector3 localScale { get => localScaleValue; set { localScaleValue = value; hasChanged = true; } }
+        public Vector3 localPosition { get => localPositionValue; set { localPositionValue = value; } }
+        public Quaternion localRotation { get => localRotationValue; set { localRotationValue = value.normalized; } }
+        public Vector3 localScale { get => localScaleValue; set { localScaleValue = value; } }
 
         public Vector3 position
         {
@@ -532,7 +527,6 @@ namespace UnityEngine
                 layer = source.layer,
                 tag = source.tag,
                 hideFlags = source.hideFlags,
-                isStatic = source.isStatic,
             };
             copy.selfActive = source.selfActive;
             map[source] = copy;
@@ -563,23 +557,31 @@ namespace UnityEngine
             for (var t = type; t != null && t != typeof(Component) && t != typeof(object); t = t.BaseType)
             {
                 foreach (var field in t.GetFields(Fields))
-                {
-                    if (field.IsInitOnly || field.IsNotSerialized || field.IsLiteral) continue;
-                    if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null) continue;
-                    if (!Serializable(field.FieldType)) continue;
-                    field.SetValue(to, Copy(field.GetValue(from), field.FieldType, map));
-                }
+                    if (Serialized(field, true)) field.SetValue(to, Copy(field.GetValue(from), field.FieldType, map));
             }
         }
 
-        static bool Serializable(Type type)
+        /// <summary>
+        /// Whether Unity serialises a field: not readonly, const or [NonSerialized]; public or [SerializeField] (any
+        /// field of the engine's own structs); of a serialisable type, object references only where asked.
+        /// </summary>
+        internal static bool Serialized(FieldInfo field, bool objects)
         {
-            if (type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal)) return true;
-            if (typeof(Object).IsAssignableFrom(type)) return true;
-            if (type.IsArray) return type.GetArrayRank() == 1 && Serializable(type.GetElementType());
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(type.GetGenericArguments()[0]);
+            if (field.IsInitOnly || field.IsNotSerialized || field.IsLiteral) return false;
+            bool engineStruct = field.DeclaringType.IsValueType && field.DeclaringType.Namespace == "UnityEngine";
+            if (!field.IsPublic && !engineStruct && field.GetCustomAttribute<SerializeField>() == null) return false;
+            return Serializable(field.FieldType, objects);
+        }
+
+        static bool Serializable(Type type, bool objects)
+        {
+            if (type.IsPrimitive || type.IsEnum || type == typeof(string)) return true;
+            if (typeof(Object).IsAssignableFrom(type)) return objects;
+            if (typeof(Delegate).IsAssignableFrom(type)) return false;
+            if (type.IsArray) return type.GetArrayRank() == 1 && Serializable(type.GetElementType(), objects);
+            if (type.IsGenericType) return type.GetGenericTypeDefinition() == typeof(List<>) && Serializable(type.GetGenericArguments()[0], objects);
             if (type.IsValueType) return type.Namespace == "UnityEngine" || type.IsSerializable;
-            return type.IsSerializable && !typeof(Delegate).IsAssignableFrom(type) && !type.IsGenericType;
+            return type.IsSerializable;
         }
 
         static object Copy(object value, Type type, Dictionary<Object, Object> map)

@@ -244,14 +244,12 @@ namespace UnityEngine.UI
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber }
         public class SubmitEvent : UnityEvent<string> { }
-        public class OnChangeEvent : UnityEvent<string> { }
         [SerializeField] internal Text m_TextComponent;
         [SerializeField] internal Graphic m_Placeholder;
         [SerializeField] internal ContentType m_ContentType;
         [SerializeField] internal int m_CharacterLimit;
         [SerializeField] internal string m_Text = "";
         SubmitEvent m_OnEndEdit = new SubmitEvent();
-        OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         bool focused;
 
         public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
@@ -271,7 +269,6 @@ namespace UnityEngine.UI
             if (m_Text == next) return;
             m_Text = next;
             UpdateLabel();
-            if (send) m_OnValueChanged.Invoke(next);
         }
 
         string Validate(string input)
