@@ -80,6 +80,9 @@ public class Minimap : MonoBehaviour
 
     public void RemovePin(PinData pin) => m_pins.Remove(pin);
     public void SetMapMode(MapMode mode) => m_mode = mode;
+
+    /// <summary>Escape closes the large map, as in the game.</summary>
+    void Update() { if (m_mode == MapMode.Large && Input.GetKeyDown(KeyCode.Escape)) m_mode = MapMode.Small; }
 }
 
 /// <summary>Text with $tokens: the known ones become plain words, others stay as they are.</summary>

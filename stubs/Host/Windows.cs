@@ -18,6 +18,9 @@ namespace StandInHost
 
         internal static string Plain(string text) => Tags.Replace(text ?? "", "").Trim();
         static bool Same(string a, string b) => string.Equals(Plain(a), Plain(b), StringComparison.OrdinalIgnoreCase);
+        static readonly Regex Spaces = new Regex(@"\s+");
+        /// <summary>Same words, whatever the spacing between them (a dropdown choice "Ground  (0 m)").</summary>
+        static bool SameWords(string a, string b) => Same(Spaces.Replace(a ?? "", " "), Spaces.Replace(b ?? "", " "));
 
         /// <summary>The screen-space canvases' top objects (the windows live under them).</summary>
         static IEnumerable<GameObject> Roots() => UnityEngine.Object.FindObjectsOfType<Canvas>()
@@ -109,7 +112,7 @@ namespace StandInHost
             if (dropdown)
             {
                 Usable(dropdown, label);
-                int index = dropdown.options.FindIndex(o => Same(o.text, value));
+                int index = dropdown.options.FindIndex(o => SameWords(o.text, value));
                 if (index < 0 && !int.TryParse(value, out index)) throw new ArgumentException("'" + label + "' has no choice '" + value + "'.");
                 dropdown.value = index;
                 return true;
