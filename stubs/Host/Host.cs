@@ -66,7 +66,7 @@ namespace StandInHost
         /// <summary>Builds a hammer piece at a point as the game does (ghost, then place); null when refused, an error when the hammer lacks it.</summary>
         public static GameObject Place(string prefab, Vector3 point, float yaw = 0f)
         {
-            if (!Me.m_buildPieces || !Me.m_buildPieces.m_pieces.Any(p => p && p.name == prefab))
+            if (!Me.SelectPiece(prefab))
                 throw new ArgumentException("The hammer has no piece named '" + prefab + "'.");
             var placed = Me.BuildAt(prefab, point, yaw);
             Frames(2);
