@@ -310,21 +310,22 @@ namespace DynamicPlatforms
                 if (!noTargetNeeded && (mode == Mode.Lift ? lift == null || !lift.Valid : mode == Mode.Button && (!button || !button.Valid))
                     || Player.m_localPlayer == null || Input.GetKeyDown(KeyCode.Escape)
                     || !typing && Input.GetKeyDown(DynamicPlatformsPlugin.EditorKey)) { Close(); return; }
-                // Flushing before any rebuild below means a rebuild never throws away a queued
-                // slider value; the rebuild then reads the drafts back from the lift.
+                // Each rebuild below forces the flush first, so a rebuild never throws away a
+                // value still in the debounce; the rebuild then reads the drafts back from the lift.
                 FlushPending(false);
                 // A delayed sync fires only after the profile send has gone out. While
                 // pendingControl is set the user is still editing, and a rebuild would reset the
                 // draft.
                 if (controlSyncAt > 0f && Time.unscaledTime >= controlSyncAt && !pendingControl)
                     refreshControlResult = true;
-                // Rebuilding is held back while a field has focus or the left mouse button is
-                // down. Destroying the focused field or the slider being dragged would lose the
-                // edit.
-                if (refreshControlResult && !typing && !Input.GetMouseButton(0))
+                // Rebuilding is held back while a field has focus, the left mouse button is down
+                // or the dismantle dialog is up. Destroying the focused field, the slider being
+                // dragged or the dialog would lose the edit.
+                if (refreshControlResult && !confirmation && !typing && !Input.GetMouseButton(0))
                 {
                     refreshControlResult = false;
                     controlSyncAt = 0f;
+                    FlushPending(true);
                     Build(preserveScroll: true);
                     return;
                 }
@@ -341,6 +342,7 @@ namespace DynamicPlatforms
                 // it stayed open — otherwise the window shows the old value until the user clicks elsewhere.
                 if (!typing && !Input.GetMouseButton(0) && PageSignature() != pageSignature)
                 {
+                    FlushPending(true);
                     Build(preserveScroll: true);
                     return;
                 }
@@ -389,10 +391,10 @@ namespace DynamicPlatforms
             // The registry is refreshed before the first build so the list page does not open with
             // an old count.
             if (page == PageYourLifts) LiftRegistry.Refresh();
-            // The cursor state is saved only here, before it is overridden; Close restores it only
-            // if inputBlocked is set, so a second Close does not restore it twice.
-            cursorWasVisible = Cursor.visible;
-            cursorWasLocked = Cursor.lockState;
+            // The cursor state is saved only here, before it is overridden, and not again while the
+            // editor is already open; Close restores it only if inputBlocked is set, so a second
+            // Close does not restore it twice.
+            if (!inputBlocked) { cursorWasVisible = Cursor.visible; cursorWasLocked = Cursor.lockState; }
             GUIManager.BlockInput(true);
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;

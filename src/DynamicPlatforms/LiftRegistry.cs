@@ -168,7 +168,7 @@ internal sealed class LiftRegistry : MonoBehaviour {
             foreach (var entry in results) entry.Loaded = LoadedView(ZDOMan.instance?.GetZDO(entry.Id)) != null;
             Entries.Clear(); Entries.AddRange(results); Searching = false; Revision++;
             Message = count == 0 ? "You have no placed lifts in this world." : count + " of your placed lifts found.";
-        } catch (Exception error) { Searching = false; Message = "Could not read the lift list."; Jotunn.Logger.LogWarning("Lift catalogue: " + error.GetBaseException().Message); }
+        } catch (Exception error) { Searching = false; Message = "Could not read the lift list."; Revision++; Jotunn.Logger.LogWarning("Lift catalogue: " + error.GetBaseException().Message); }
     }
 
     private void OnNotice(long sender, string message) {

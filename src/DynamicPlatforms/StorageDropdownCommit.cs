@@ -32,6 +32,13 @@ namespace DynamicPlatforms
             StartCoroutine(Commit());
         }
 
+        // Deactivating the object stops the coroutine before it clears queued, and its value is
+        // dropped anyway; clearing queued here lets later changes start a new one.
+        private void OnDisable()
+        {
+            queued = false;
+        }
+
         private IEnumerator Commit()
         {
             // Wait one frame so the pointer event that changed the value finishes first.

@@ -64,9 +64,14 @@ namespace DynamicPlatforms.Tests
             Assert.Equal(1f, lift.transform.position.x - Spot.x, 3);
             Assert.Equal(1f, member.transform.position.x - memberBefore.x, 3);
 
+            // The second speed is still in the 0.2 s debounce when the lock's echo rebuilds the page; the rebuild sends it.
+            Host.Set("Lift speed (m/s)", "3");
+            Host.Set("Lift speed (m/s)", "4");
             Host.Click("Lock lift changes");
             Assert.True(zdo.GetBool(LiftPlatform.KLocked, false));
             Assert.Contains("| locked", Window);
+            Host.Wait(0.3f);
+            Assert.Equal(4f, zdo.GetFloat(LiftPlatform.KSpeed, 0f));
 
             // The last slider value is still in the 0.2 s debounce when Escape closes the window; closing sends it.
             Host.Set("Grid offset X (m)", "0.1");

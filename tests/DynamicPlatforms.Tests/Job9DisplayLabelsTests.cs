@@ -42,6 +42,12 @@ namespace DynamicPlatforms.Tests
             Host.Click("Sans");
             Host.Wait(1f);
             Host.Click("DISPLAY");
+            // A choice still waiting for its frame when the dropdown is hidden is dropped; the next choice applies.
+            var style = Object.FindObjectsOfType<UnityEngine.UI.Dropdown>().Single();
+            style.value = 3;
+            style.gameObject.SetActive(false);
+            Host.Frames(1);
+            style.gameObject.SetActive(true);
             Host.Set("Style", "Classic");
             Host.Wait(1f);
 
@@ -65,6 +71,25 @@ namespace DynamicPlatforms.Tests
             Host.Wait(0.5f);
             Assert.Equal(new Vector3(1.1f, 0.8f, 0.05f), BoardSize(controls));
             Assert.Empty(EngineLoop.Errors);
+        }
+
+        [Fact]
+        public void LiftSettingsOpenedFromACabinButtonGiveTheGameItsCursorBackOnClose()
+        {
+            PlaceLift(Spot);
+            Host.Place("wood_floor", Spot + Vector3.up * 0.2f);
+            var cabin = Host.Place(LiftCallButton.PrefabName, Spot + new Vector3(0.5f, 0.4f, 0f));
+            OpenEditorAndAddFloors(Spot + Vector3.up * 0.1f, true);
+            Host.Key("Escape");
+            Cursor.visible = false;
+            Cursor.lockState = CursorLockMode.Locked;
+            Host.Look(cabin.transform.position + Vector3.up * 0.45f);
+            Host.Key("P");
+            Host.Click("Open linked lift settings");
+            Assert.Contains("THIS LIFT", Window);
+            Host.Key("Escape");
+            Assert.Empty(Host.WindowTexts());
+            Assert.Equal((false, CursorLockMode.Locked), (Cursor.visible, Cursor.lockState));
         }
 
         [Fact]
