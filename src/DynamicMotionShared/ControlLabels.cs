@@ -93,9 +93,9 @@ namespace DynamicMotionShared
         return asset ? asset : fallback;
       }
 
-      var ownerKey = source.GetInstanceID();
-      TMP_FontAsset owner;
-      if (!owned.TryGetValue(ownerKey, out owner) || !owner)
+      var sourceId = source.GetInstanceID();
+      TMP_FontAsset dynamicAsset;
+      if (!owned.TryGetValue(sourceId, out dynamicAsset) || !dynamicAsset)
       {
         // At most 8 dynamic assets are created. Past that, the static asset or the reference is
         // returned even if glyphs are missing.
@@ -106,21 +106,21 @@ namespace DynamicMotionShared
 
         // The dynamic asset samples at 64 points with 12 padding into a 2048 x 2048 atlas, adding
         // glyphs on demand.
-        owner = TMP_FontAsset.CreateFontAsset(source, 64, 12, UnityEngine.TextCore.LowLevel.GlyphRenderMode.SDFAA, 2048, 2048,
+        dynamicAsset = TMP_FontAsset.CreateFontAsset(source, 64, 12, UnityEngine.TextCore.LowLevel.GlyphRenderMode.SDFAA, 2048, 2048,
           AtlasPopulationMode.Dynamic, false);
-        if (!owner)
+        if (!dynamicAsset)
         {
           return asset ? asset : fallback;
         }
 
-        owner.name = "DP_ControlSDF_" + source.name;
-        owner.hideFlags = HideFlags.DontSave;
-        owned[ownerKey] = owner;
+        dynamicAsset.name = "DP_ControlSDF_" + source.name;
+        dynamicAsset.hideFlags = HideFlags.DontSave;
+        owned[sourceId] = dynamicAsset;
       }
 
       string missing;
-      owner.TryAddCharacters(text, out missing);
-      return owner;
+      dynamicAsset.TryAddCharacters(text, out missing);
+      return dynamicAsset;
     }
 
     internal void Set(string text, float glyphHeight, float width, int font, int alignment, Color colour, bool readable,

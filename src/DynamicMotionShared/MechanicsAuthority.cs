@@ -280,11 +280,11 @@ namespace DynamicMotionShared
             if (string.IsNullOrEmpty(key)) { missing = true; return true; }
             var wanted = prefab.GetStableHashCode();
             ZDO root = null;
-            foreach (var id in objects.Values)
+            foreach (var zdo in objects.Values)
             {
-                if (id == null || !id.IsValid() || id.GetPrefab() != wanted || id.GetString(keyName, "") != key) continue;
+                if (zdo == null || !zdo.IsValid() || zdo.GetPrefab() != wanted || zdo.GetString(keyName, "") != key) continue;
                 if (root != null) return false;
-                root = id;
+                root = zdo;
             }
             missing = root == null;
             // A missing root counts as allowed, with missing set; an existing one must not be

@@ -242,21 +242,21 @@ namespace DynamicMotionShared
             if(member==null||!member.IsValid())return null;
             string guid=member.GetString(association,"");
             if(guid.Length==0)return null;
-            ZDO owner=ZDOMan.instance?.GetZDO(member.GetZDOID(RootReference));
+            ZDO root=ZDOMan.instance?.GetZDO(member.GetZDOID(RootReference));
             // The direct root reference is trusted only when its prefab and key both match the
             // member's association. Otherwise the token index is used.
-            if(owner!=null&&owner.IsValid()&&owner.GetPrefab()==rootPrefab&&owner.GetString(keyName,"")==guid)
-                return owner;
+            if(root!=null&&root.IsValid()&&root.GetPrefab()==rootPrefab&&root.GetString(keyName,"")==guid)
+                return root;
             IndexLegacyRoots();
-            if(!roots.TryGetValue(guid,out owner)||owner==null||!owner.IsValid())return null;
-            return owner;
+            if(!roots.TryGetValue(guid,out root)||root==null||!root.IsValid())return null;
+            return root;
         }
         private static void AddRoots(List<ZDO>relevant,List<ZDO>additional=null){
             if(relevant==null||ZDOMan.instance==null)return;
             requiredIds.Clear();requiredRoots.Clear();
             // The loop bound is read once, before any roots are inserted into the list.
-            for(int i=relevant.Count,m=0;m<i;m++){ZDO owner=Root(relevant[m]);if(owner!=null&&requiredIds.Add(owner.m_uid))requiredRoots.Add(owner);}
-            if(additional!=null)foreach(ZDO candidate in additional){ZDO owner=Root(candidate);if(owner!=null&&requiredIds.Add(owner.m_uid))requiredRoots.Add(owner);}
+            for(int count=relevant.Count,index=0;index<count;index++){ZDO root=Root(relevant[index]);if(root!=null&&requiredIds.Add(root.m_uid))requiredRoots.Add(root);}
+            if(additional!=null)foreach(ZDO candidate in additional){ZDO root=Root(candidate);if(root!=null&&requiredIds.Add(root.m_uid))requiredRoots.Add(root);}
             if(requiredRoots.Count==0)return;
             // Place the required roots at the front of the list.
             relevant.RemoveAll(zdo=>zdo!=null&&requiredIds.Contains(zdo.m_uid));
