@@ -81,7 +81,7 @@ namespace DynamicPlatforms
             // The command name and the player id have already been read from the body by the
             // caller, so reading starts at the old profile text.
             if (command != "appearance") return "Unknown appearance command.";
-            string requestedLift = body.ReadString();
+            string expectedProfile = body.ReadString();
             string encoded = body.ReadString();
             string expectedLift = body.ReadString();
             string expectedButton = body.ReadString();
@@ -93,9 +93,9 @@ namespace DynamicPlatforms
             // missing bytes in the body make the sizes differ and the request is refused. 0L
             // occupies the player-id slot with the same width.
             var expected = new ZPackage();
-            expected.Write(command); expected.Write(0L); expected.Write(requestedLift);
+            expected.Write(command); expected.Write(0L); expected.Write(expectedProfile);
             expected.Write(encoded); expected.Write(expectedLift); expected.Write(expectedButton);
-            if (body.Size() != expected.Size() || requestedLift != piece.GetString("dp_ctl_profile", "")
+            if (body.Size() != expected.Size() || expectedProfile != piece.GetString("dp_ctl_profile", "")
                 || expectedLift != piece.GetString("dp_lift", "") || expectedButton != piece.GetString("dp_btn_lift", ""))
                 return "The control changed. Reopen its settings.";
             if (!DynamicMotionShared.SavedMotionWorld.WardAllows(piece.GetPosition(), player))
@@ -114,7 +114,7 @@ namespace DynamicPlatforms
             // Controls without a parsable profile are compared against a legacy profile built from
             // the stored width and height, so a first styling edit is not mistaken for a geometry
             // change.
-            LiftControlProfile old = LiftControlProfile.TryParse(requestedLift, out oldProfile)
+            LiftControlProfile old = LiftControlProfile.TryParse(expectedProfile, out oldProfile)
                 ? oldProfile : LiftControlProfile.Legacy(piece.GetFloat(KWidth, 1f), piece.GetFloat(KHeight, 1f));
             bool geometry = !requested.GeometryEquals(old);
             int expectedCount = 0;
@@ -147,7 +147,7 @@ namespace DynamicPlatforms
                 if (body.ReadString() != "appearance") return;
                 // Skips the player-id slot that AuthorizeStyle wrote as part of the request.
                 body.ReadLong();
-                string requestedLift = body.ReadString(), encoded = body.ReadString(), expectedLift = body.ReadString(), expectedButton = body.ReadString();
+                string expectedProfile = body.ReadString(), encoded = body.ReadString(), expectedLift = body.ReadString(), expectedButton = body.ReadString();
                 int expectedCount = body.ReadInt();
                 string expectedSignature = body.ReadString();
                 bool locked = body.ReadBool();
@@ -155,7 +155,7 @@ namespace DynamicPlatforms
                 // Rechecks against the owner's own ZDO, because the saved state may have changed
                 // between authorization and delivery. Display mode is allowed only on call
                 // buttons.
-                if (!LiftControlProfile.TryParse(encoded, out var requested) || requestedLift != zdo.GetString("dp_ctl_profile", "")
+                if (!LiftControlProfile.TryParse(encoded, out var requested) || expectedProfile != zdo.GetString("dp_ctl_profile", "")
                     || expectedLift != zdo.GetString("dp_lift", "") || expectedButton != zdo.GetString("dp_btn_lift", "")
                     || (requested.Display && !CallButton)) { Reply(caller, "The control changed. Reopen its settings."); return; }
                 var attachment = GetComponent<LiftAttachment>();
@@ -550,49 +550,49 @@ namespace DynamicPlatforms
                     }
                 Finish(details, m);
             }
-            float button = p.ButtonSize, sideInset = .065f;
+            float buttonSize = p.ButtonSize, sideInset = .065f;
             labelWidth = p.Width - sideInset * 2;
             floorPosition = new Vector2(0, p.Height / 2 - .17f);
             statePosition = new Vector2(0, -p.Height / 2 + .105f);
             titlePosition = new Vector2(0, p.Height / 2 - .09f);
 
-            var target = TargetLift; var cab = GetComponent<LiftCallButton>();
+            var target = TargetLift; var callButton = GetComponent<LiftCallButton>();
             // -1 means this is not a call button bound to a lift. Up and down buttons then follow
             // from this floor's position in the list.
-            int fixedFloor = cab && target ? cab.FloorIndex(target.Floors) : -1; int count = target ? target.Floors.Count : 0;
+            int fixedFloor = callButton && target ? callButton.FloorIndex(target.Floors) : -1; int count = target ? target.Floors.Count : 0;
             // A call button with a cabin key does not get the up and down pair. It falls back to
             // the single two-arrow face drawn below.
-            bool cabinButtonAvailable = cab && cab.CabinKey.Length == 0;
+            bool cabinButtonAvailable = callButton && callButton.CabinKey.Length == 0;
             bool allowUp = cabinButtonAvailable && LiftControlState.Up(fixedFloor, count);
             bool allowDown = cabinButtonAvailable && LiftControlState.Down(fixedFloor, count);
             if (p.Display)
             {
                 floorPosition = Vector2.zero;
-                labelWidth = p.Width - 2 * (button + .09f);
+                labelWidth = p.Width - 2 * (buttonSize + .09f);
                 // A display shows two non-interactive direction faces at the sides, and the
                 // readout fills the space between them.
-                AddFace(-1, new Vector2(-p.Width / 2 + sideInset + button / 2, 0), button, false);
-                AddFace(1, new Vector2(p.Width / 2 - sideInset - button / 2, 0), button, false);
+                AddFace(-1, new Vector2(-p.Width / 2 + sideInset + buttonSize / 2, 0), buttonSize, false);
+                AddFace(1, new Vector2(p.Width / 2 - sideInset - buttonSize / 2, 0), buttonSize, false);
             }
             else if (p.Layout == LiftControlLayout.Basic)
             {
-                float y = floorPosition.y - .14f - button / 2;
-                if (allowUp) AddFace(1, new Vector2(0, y), button, true);
-                if (allowDown) AddFace(-1, new Vector2(0, allowUp ? y - button - .07f : y), button, true);
+                float y = floorPosition.y - .14f - buttonSize / 2;
+                if (allowUp) AddFace(1, new Vector2(0, y), buttonSize, true);
+                if (allowDown) AddFace(-1, new Vector2(0, allowUp ? y - buttonSize - .07f : y), buttonSize, true);
                 // A single combined face with direction 0 stands in when directional buttons are
                 // unavailable, for example on the top floor with no cabin access.
-                if (!cabinButtonAvailable || (!allowUp && !allowDown)) AddFace(0, new Vector2(0, y), button, true);
+                if (!cabinButtonAvailable || (!allowUp && !allowDown)) AddFace(0, new Vector2(0, y), buttonSize, true);
             }
             else if (p.Layout == LiftControlLayout.SideBySide)
             {
-                float x = p.Width / 2 - sideInset - button / 2;
-                labelWidth = p.Width - button - sideInset * 3;
-                floorPosition = new Vector2(-(button + sideInset) / 2, .06f);
+                float x = p.Width / 2 - sideInset - buttonSize / 2;
+                labelWidth = p.Width - buttonSize - sideInset * 3;
+                floorPosition = new Vector2(-(buttonSize + sideInset) / 2, .06f);
                 statePosition = new Vector2(floorPosition.x, -.15f);
                 titlePosition = new Vector2(floorPosition.x, .22f);
-                if (allowUp) AddFace(1, new Vector2(x, allowDown ? (button + .05f) / 2 : 0), button, true);
-                if (allowDown) AddFace(-1, new Vector2(x, allowUp ? -(button + .05f) / 2 : 0), button, true);
-                if (!cabinButtonAvailable || (!allowUp && !allowDown)) AddFace(0, new Vector2(x, 0), button, true);
+                if (allowUp) AddFace(1, new Vector2(x, allowDown ? (buttonSize + .05f) / 2 : 0), buttonSize, true);
+                if (allowDown) AddFace(-1, new Vector2(x, allowUp ? -(buttonSize + .05f) / 2 : 0), buttonSize, true);
+                if (!cabinButtonAvailable || (!allowUp && !allowDown)) AddFace(0, new Vector2(x, 0), buttonSize, true);
             }
             else
             {
@@ -601,9 +601,9 @@ namespace DynamicPlatforms
                 // title.
                 if (classic) { floorPosition.y = p.Height / 2 - .27f; statePosition.y = floorPosition.y - .17f; }
                 float y = classic ? -.085f : -.03f;
-                if (allowUp) AddFace(1, new Vector2(!classic && allowDown ? -(button + .055f) / 2 : 0, y), button, true);
-                if (allowDown) AddFace(-1, new Vector2(classic ? 0 : allowUp ? (button + .055f) / 2 : 0, classic && allowUp ? y - button - .055f : y), button, true);
-                if (!cabinButtonAvailable || (!allowUp && !allowDown)) AddFace(0, new Vector2(0, y), button, true);
+                if (allowUp) AddFace(1, new Vector2(!classic && allowDown ? -(buttonSize + .055f) / 2 : 0, y), buttonSize, true);
+                if (allowDown) AddFace(-1, new Vector2(classic ? 0 : allowUp ? (buttonSize + .055f) / 2 : 0, classic && allowUp ? y - buttonSize - .055f : y), buttonSize, true);
+                if (!cabinButtonAvailable || (!allowUp && !allowDown)) AddFace(0, new Vector2(0, y), buttonSize, true);
             }
             if (!GUIManager.IsHeadless())
             {
@@ -672,8 +672,8 @@ namespace DynamicPlatforms
             Vector2 point = face.Position; int direction = face.Direction;
             for (int state = 0; state < 2; state++)
             {
-                var prefix = Node(state == 0 ? "NormalButton" : "ActiveButton", new Vector3(point.x, point.y, -.052f));
-                prefix.AddComponent<DynamicMotionShared.ControlDecoration>();
+                var node = Node(state == 0 ? "NormalButton" : "ActiveButton", new Vector3(point.x, point.y, -.052f));
+                node.AddComponent<DynamicMotionShared.ControlDecoration>();
                 Color col = state == 0 ? new Color(.58f, .43f, .23f) : Colour(current.ActiveColour);
                 var m = new FaceMesh();
                 if (current.Display)
@@ -696,8 +696,8 @@ namespace DynamicPlatforms
                 if (state == 1 && current.Halo && !current.Display)
                     for (int ring = 1; ring <= 4; ring++) m.Ring(diameter * (.5f + ring * .025f), diameter * .025f,
                             new Color(col.r, col.g, col.b, (.16f - ring * .025f) * current.HaloStrength));
-                Finish(prefix, m);
-                if (state == 0) face.Normal = prefix; else face.Active = prefix;
+                Finish(node, m);
+                if (state == 0) face.Normal = node; else face.Active = node;
             }
         }
         internal void RefreshState()
@@ -705,12 +705,12 @@ namespace DynamicPlatforms
             // Skipped until a profile exists and the surface has been built.
             if (current == null || !surface) return;
             LiftControlProfile p = current;
-            var target = TargetLift; var cab = GetComponent<LiftCallButton>();
+            var target = TargetLift; var callButton = GetComponent<LiftCallButton>();
             List<LiftFloor> floors = target ? target.Floors : null;
-            int index = cab && floors != null ? cab.FloorIndex(floors) : -1;
+            int index = callButton && floors != null ? callButton.FloorIndex(floors) : -1;
             // Recreate the fixed button layout when the button's own floor data changes,
             // rather than retaining the signals from an older list.
-            string signature = cab && cab.CabinKey.Length == 0 ? index + "|" + (floors?.Count ?? 0) : "cabin";
+            string signature = callButton && callButton.CabinKey.Length == 0 ? index + "|" + (floors?.Count ?? 0) : "cabin";
             // The first call only records the signature. Later changes, such as a new floor count
             // or index, force a full rebuild so the button set matches.
             if (layoutState != null && layoutState != signature)
@@ -719,18 +719,18 @@ namespace DynamicPlatforms
             }
             layoutState = signature;
             // A call button counts as bound only when its floor exists in the lift's floor list.
-            bool bound = target && (!cab || index >= 0);
+            bool bound = target && (!callButton || index >= 0);
             bool moving = bound && target.Moving;
             bool unavailableBuild = !bound || target.BuildMode || target.Dismantling;
             int travel = target ? LiftControlState.Travel(moving, target.CurrentOffset, target.TargetOffset) : 0;
             if (moveUp) moveUp.SetActive(travel > 0 && !unavailableBuild);
             if (moveDown) moveDown.SetActive(travel < 0 && !unavailableBuild);
-            bool myRequest = cab && index >= 0 && LiftControlState.Accepted(moving, target.BuildMode, target.Dismantling,
+            bool myRequest = callButton && index >= 0 && LiftControlState.Accepted(moving, target.BuildMode, target.Dismantling,
                 target.AcceptedFloorId, floors[index].Id, target.TargetOffset, floors[index].Height);
             foreach (var face in faces)
             {
                 bool active = p.Display ? travel != 0 && travel == face.Direction
-                    : !unavailableBuild && (cab ? myRequest && (face.Direction == 0 || face.Direction == target.AcceptedDirection || target.AcceptedDirection == 0) : moving);
+                    : !unavailableBuild && (callButton ? myRequest && (face.Direction == 0 || face.Direction == target.AcceptedDirection || target.AcceptedDirection == 0) : moving);
                 if (face.Normal) face.Normal.SetActive(!active);
                 if (face.Active) face.Active.SetActive(active);
             }
@@ -743,7 +743,7 @@ namespace DynamicPlatforms
                 if (Mathf.Abs(floors[nearestIndex].Height - target.CurrentOffset) < .05f)
                     nearest = floors[nearestIndex].Name;
             }
-            string floor = p.Display || p.Layout == LiftControlLayout.Basic || !cab ? nearest  : index >= 0 ? floors[index].Name : "Unlinked";
+            string floor = p.Display || p.Layout == LiftControlLayout.Basic || !callButton ? nearest  : index >= 0 ? floors[index].Name : "Unlinked";
             if (!bound) floor = "Unlinked";
             if (p.Alias.Length > 0 && !moving && bound) floor = p.Alias;
             string state = !target ? "Unlinked" : target.Dismantling ? "Dismantling" : target.BuildMode ? "Building" : moving ? (travel > 0 ? "Up" : "Down") + " · To " + target.TargetFloorName : "Ready";
@@ -796,14 +796,14 @@ namespace DynamicPlatforms
         }
         internal string Hover(int direction)
         {
-            var cab = GetComponent<LiftCallButton>();
+            var callButton = GetComponent<LiftCallButton>();
             if (DisplayOnly) return "Lift Display\n" + (TargetLift ? TargetLift.CurrentFloorName : "Unlinked") + "\n" + DynamicPlatformsPlugin.EditorPromptText("Display settings");
-            return !cab ? GetComponent<LiftControls>()?.GetHoverText() ?? "" : cab.HoverDirection(direction);
+            return !callButton ? GetComponent<LiftControls>()?.GetHoverText() ?? "" : callButton.HoverDirection(direction);
         }
         internal bool Use(Humanoid user, int direction)
         {
             if (DisplayOnly) return false;
-            var cab = GetComponent<LiftCallButton>(); if (cab) return cab.UseDirection(user, direction);
+            var callButton = GetComponent<LiftCallButton>(); if (callButton) return callButton.UseDirection(user, direction);
             var control = GetComponent<LiftControls>(); return control && control.Interact(user, false, false);
         }
         internal void InitializePlaced()
