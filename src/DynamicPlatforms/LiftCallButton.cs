@@ -54,26 +54,26 @@ namespace DynamicPlatforms
             {
                 return "An attached floor button must control its own lift.";
             }
-            ZDO roomStation = SavedMotionWorld.FindRoot(
+            ZDO targetLift = SavedMotionWorld.FindRoot(
                 "DP_LiftPlatform", "dp_key", liftKey);
             if (!SavedMotionWorld.Editable(
-                    roomStation, "dp_locked", player) ||
-                roomStation.GetBool("dp_removing", false))
+                    targetLift, "dp_locked", player) ||
+                targetLift.GetBool("dp_removing", false))
             {
                 return "The target lift is unavailable or locked.";
             }
             List<LiftFloor> floors = LiftFloors.Parse(
-                roomStation.GetString("dp_floors", ""));
+                targetLift.GetString("dp_floors", ""));
             if (LiftFloors.IndexById(floors, floorId) < 0)
             {
                 return "That floor no longer exists.";
             }
             // The range is measured from the lift's base, with its offset turned by the saved
             // starting yaw. For example, an offset of (2,0,0) with a yaw of 90 becomes (0,0,-2).
-            Vector3 targetBase = roomStation.GetVec3(
-                "dp_base", roomStation.GetPosition()) +
-                Quaternion.Euler(0f, roomStation.GetFloat("dp_yaw0", 0f), 0f) *
-                roomStation.GetVec3("dp_offset", Vector3.zero);
+            Vector3 targetBase = targetLift.GetVec3(
+                "dp_base", targetLift.GetPosition()) +
+                Quaternion.Euler(0f, targetLift.GetFloat("dp_yaw0", 0f), 0f) *
+                targetLift.GetVec3("dp_offset", Vector3.zero);
             Vector3 flat = button.GetPosition() - targetBase;
             // Height is dropped, so a button on a high floor still counts as being in range of the
             // lift's base below it.

@@ -101,7 +101,7 @@ namespace DynamicPlatforms
           if (v[i] != "0" && v[i] != "1") return false;
         // Throwing decoder: invalid UTF-8 in the title or alias raises an exception and lands in
         // the catch, instead of being silently replaced.
-        var s = new UTF8Encoding(false, true);
+        var utf8 = new UTF8Encoding(false, true);
         p = new LiftControlProfile
         {
           Display = v[1] == "1",
@@ -122,8 +122,8 @@ namespace DynamicPlatforms
             CultureInfo.InvariantCulture),
           HaloStrength = float.Parse(v[16],
             CultureInfo.InvariantCulture),
-          Title = s.GetString(Convert.FromBase64String(v[17])),
-          Alias = s.GetString(Convert.FromBase64String(v[18]))
+          Title = utf8.GetString(Convert.FromBase64String(v[17])),
+          Alias = utf8.GetString(Convert.FromBase64String(v[18]))
         };
         // A parse can succeed and still give out-of-range values. Those are rejected here, so p is
         // never left half-valid.

@@ -215,12 +215,12 @@ namespace DynamicPlatforms
             // The loop walks display slots, not floor indices: slot 0 is the last floor. With 5
             // floors in 2 columns, slot 0 shows floor 4, slot 4 shows floor 0 alone on the third
             // row.
-            for (int display = 0; display < floors.Count; display++)
+            for (int slot = 0; slot < floors.Count; slot++)
             {
                 // Top of the list is the top floor: the way a lift's panel reads.
-                int i = floors.Count - 1 - display;
-                int row = display / columns;
-                int column = display % columns;
+                int i = floors.Count - 1 - slot;
+                int row = slot / columns;
+                int column = slot % columns;
                 // A short last row is centred on its own count. With 7 floors in 3 columns the
                 // last row holds one button, so inRow is 1 and it sits at x 0 instead of the left
                 // column.
@@ -308,8 +308,8 @@ namespace DynamicPlatforms
             {
                 // Moving, the display names the floor nearest the target; at rest it uses the
                 // lift's own current floor name.
-                int moved = LiftFloors.Nearest(floors, moving ? target : current);
-                display.text = moving ? floors[moved].Name : lift.CurrentFloorName;
+                int shown = LiftFloors.Nearest(floors, moving ? target : current);
+                display.text = moving ? floors[shown].Name : lift.CurrentFloorName;
                 direction.text = moving ? (target > current ? "▲" : "▼") : "";
                 detail.text = (moving ? "travelling | " : "") + "height " + current.ToString("0.0") + " m";
             }

@@ -148,24 +148,24 @@ namespace DynamicPlatforms
         }
         internal static string ValidateCall(ZDO root, ZDOID source, string id, int direction, string appearance)
         {
-            ZDO profile = ZDOMan.instance?.GetZDO(source);
-            if (profile == null || !profile.IsValid() || profile.GetPrefab() != StringExtensionMethods.GetStableHashCode("DP_LiftCallButton"))
+            ZDO button = ZDOMan.instance?.GetZDO(source);
+            if (button == null || !button.IsValid() || button.GetPrefab() != StringExtensionMethods.GetStableHashCode("DP_LiftCallButton"))
                 return "The call button is unavailable.";
             // The profile must match the button's saved profile exactly. A change made after the
             // client opened the button makes the call stale.
-            if (appearance.Length > 512 || appearance != profile.GetString("dp_ctl_profile", "")) return "The display mode changed. Try again.";
+            if (appearance.Length > 512 || appearance != button.GetString("dp_ctl_profile", "")) return "The display mode changed. Try again.";
             if (LiftControlProfile.TryParse(appearance, out LiftControlProfile existing) && existing.Display)
                 return "This piece is a display, not a call button.";
             // An empty profile is accepted as a plain button. A non-empty one must parse.
             if (appearance.Length > 0 && !LiftControlProfile.TryParse(appearance, out LiftControlProfile expected)) return "The display settings are invalid.";
             if (root.GetBool(KBuild, true)) return "The lift is in build mode.";
             string key = root.GetString(KKey, "");
-            if (key.Length == 0 || profile.GetString("dp_btn_lift", "") != key || root.GetBool(KRemoving, false))
+            if (key.Length == 0 || button.GetString("dp_btn_lift", "") != key || root.GetBool(KRemoving, false))
                 return "The button is no longer linked to this lift.";
             List<LiftFloor> floors = LiftFloors.Parse(root.GetString(KFloors, ""));
             int index = LiftFloors.IndexById(floors, id);
-            if (index < 0 || profile.GetString("dp_btn_floor_id", "") != id) return "The button's floor changed. Reopen its settings.";
-            string local = profile.GetString("dp_lift", "");
+            if (index < 0 || button.GetString("dp_btn_floor_id", "") != id) return "The button's floor changed. Reopen its settings.";
+            string local = button.GetString("dp_lift", "");
             // A button carrying its own lift key sits on board. It may only send direction 0 to
             // that same lift.
             if (local.Length > 0) return local == key && direction == 0 ? null : "An onboard floor button must control its own lift.";

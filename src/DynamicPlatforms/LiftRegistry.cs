@@ -379,10 +379,10 @@ internal sealed class LiftRegistry : MonoBehaviour {
             return;
         }
         // Refresh the saved membership before asking another owner to remove anything.
-        var now = DynamicMotionShared.SavedMotionWorld.ObjectsById;
+        var saved = DynamicMotionShared.SavedMotionWorld.ObjectsById;
         // Before each new request, the lift's saved members are gathered again from the live
         // object table. They must match what the sequence still expects.
-        if (now == null || !sequence.MatchesRemaining(now.Values.Where(z => z != null && z.IsValid() && z.GetString("dp_lift", "") == removal.Key).Select(z => z.m_uid))) { StopRemoval(removal, "The lift's saved blocks changed. Remaining blocks and base were kept."); return; }
+        if (saved == null || !sequence.MatchesRemaining(saved.Values.Where(z => z != null && z.IsValid() && z.GetString("dp_lift", "") == removal.Key).Select(z => z.m_uid))) { StopRemoval(removal, "The lift's saved blocks changed. Remaining blocks and base were kept."); return; }
         if (current == null || !current.IsValid()) { StopRemoval(removal, "A block disappeared before its removal was scheduled. Refresh before retrying."); return; }
         // Ward access is checked again for the base and for this piece, since access can change
         // during the job.
@@ -398,7 +398,7 @@ internal sealed class LiftRegistry : MonoBehaviour {
         registered?.InvokeRoutedRPC(removal.Sequence.RootOwner, CancelRemote, removal.Sequence.Token, removal.Id);
         // If the base changed owner, the new owner is also told to cancel, so its lock does not
         // stay set.
-        var base0 = world!.GetZDO(removal.Id); if (base0 != null && base0.IsValid() && base0.GetOwner() != removal.Sequence.RootOwner && base0.GetOwner() != 0) registered?.InvokeRoutedRPC(base0.GetOwner(), CancelRemote, removal.Sequence.Token, removal.Id);
+        var root = world!.GetZDO(removal.Id); if (root != null && root.IsValid() && root.GetOwner() != removal.Sequence.RootOwner && root.GetOwner() != 0) registered?.InvokeRoutedRPC(root.GetOwner(), CancelRemote, removal.Sequence.Token, removal.Id);
         // A refresh is queued for the requester so the list shows what is left.
         completedRefreshes.Add(removal.Sender);
     }

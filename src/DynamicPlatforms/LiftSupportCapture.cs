@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using AuthorityMath = DynamicMotionShared.MotionAuthority;
+using MotionAuthority = DynamicMotionShared.MotionAuthority;
 using CollisionProfile = DynamicMotionShared.CollisionProfile;
 
 namespace DynamicPlatforms;
@@ -160,7 +160,7 @@ internal static class LiftSupportCapture {
           var world = lift.transform.TransformPoint(new(px, top, pz));
           var local = lift.transform.InverseTransformPoint(sets[i][s].ClosestPoint(world));
           // Non-finite samples or samples off the slab band are dropped.
-          if (AuthorityMath.Finite(local) && local.y >= bottom - pad && local.y <= top + pad) points.Add(local);
+          if (MotionAuthority.Finite(local) && local.y >= bottom - pad && local.y <= top + pad) points.Add(local);
         }
       }
     }
