@@ -233,7 +233,7 @@ namespace DynamicMotionShared
         liftSize += new Vector3(Mathf.Abs(local.x), Mathf.Abs(local.y), Mathf.Abs(local.z)) * lengths[i];
       }
 
-      result = new SurfaceBox { Center = origin, Size = liftSize, Yaw = yaw, Kind = isFloor ? (byte)0 : (byte)1 };
+      result = new SurfaceBox { Center = origin, Size = liftSize, Yaw = yaw, Kind = isFloor ? 0 : 1 };
       if (!result.Valid)
       {
         result = null;

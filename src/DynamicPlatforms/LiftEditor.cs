@@ -657,7 +657,7 @@ namespace DynamicPlatforms
             Heading("Position");
             // The drafts are seeded from the lift so the first slider move sends the other axes
             // unchanged.
-            Vector3 off = lift.PositionOffset; moveOffset = off; moveYaw = lift.YawOffset;
+            moveOffset = lift.PositionOffset; moveYaw = lift.YawOffset;
             bool canMove = building && lift.LocalCanEdit;
             // The floor heights and offset are relative to the lift, so its whole build area can travel together.
             float range = 3f;

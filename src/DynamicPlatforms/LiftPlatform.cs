@@ -1190,8 +1190,7 @@ namespace DynamicPlatforms
                 // cached.
                 localMaterials[source] = source; return source;
             }
-            Material copy = new Material(source) { name = source.name + " (DP moving)" };
-            cached = copy;
+            cached = new Material(source) { name = source.name + " (DP moving)" };
             if (cached.HasProperty(RippleDistance)) cached.SetFloat(RippleDistance, 0f);
             if (cached.HasProperty(ValueNoise)) cached.SetFloat(ValueNoise, 0f);
             // Only materials whose names contain "blackmarble" switch to local-position triplanar

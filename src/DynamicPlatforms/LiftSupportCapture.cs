@@ -75,7 +75,7 @@ internal static class LiftSupportCapture {
   /// </summary>
   static bool Usable(Collider c) {
     return c && c.enabled && !c.isTrigger && c.gameObject.activeInHierarchy &&
-      (c is BoxCollider || c is SphereCollider || c is CapsuleCollider || (c is MeshCollider && ((MeshCollider)c).convex));
+      (c is BoxCollider || c is SphereCollider || c is CapsuleCollider || (c is MeshCollider mesh && mesh.convex));
   }
 
   /// <summary>
