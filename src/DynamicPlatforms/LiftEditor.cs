@@ -649,8 +649,7 @@ namespace DynamicPlatforms
             refreshers.Add(() => { if (overlay) overlay.SetIsOnWithoutNotify(DynamicPlatformsPlugin.ShowGridOverlay); });
             Text snapCount = UiFactory.Label("", Row(26f).transform, Vector2.zero, 790f, 24f, 14,
                 TextAnchor.MiddleLeft, new Color(1f, 0.83f, 0.49f), false);
-            // The cap text is built from the literal 400 and does not read a limit value.
-            refreshers.Add(() => { if (snapCount) snapCount.text = lift.SnapCount + " snap points" + (lift.SnapCapped ? " | limit of " + 400 + " reached: use a larger spacing" : ""); });
+            refreshers.Add(() => { if (snapCount) snapCount.text = lift.SnapCount + " snap points" + (lift.SnapCapped ? " | limit of " + PlatformGrid.MaxSnapPoints + " reached: use a larger spacing" : ""); });
             Help("White diamonds are edge and corner snaps; small blue squares are the inner grid. Offsets shift the grid within one cell, and rotation follows Valheim's 22.5° build steps. Shared by everyone building on this lift.", 66f);
 
             rowY += 12f;
@@ -660,7 +659,7 @@ namespace DynamicPlatforms
             moveOffset = lift.PositionOffset; moveYaw = lift.YawOffset;
             bool canMove = building && lift.LocalCanEdit;
             // The floor heights and offset are relative to the lift, so its whole build area can travel together.
-            float range = 3f;
+            float range = LiftPlatform.MaxMoveOffset;
             FloatRow("Move left / right (m)", () => moveOffset.x, v => { moveOffset.x = v; pendingMove = true; }, -range, range, 0f, 0.05f, canMove);
             FloatRow("Move forward / back (m)", () => moveOffset.z, v => { moveOffset.z = v; pendingMove = true; }, -range, range, 0f, 0.05f, canMove);
             FloatRow("Height (m)", () => moveOffset.y, v => { moveOffset.y = v; pendingMove = true; }, -range, range, 0f, 0.05f, canMove);
@@ -674,7 +673,7 @@ namespace DynamicPlatforms
             // The upper bound comes from the server limit; a stored speed above it is clamped on
             // the slider only.
             FloatRow("Lift speed (m/s)", () => speedValue, v => { speedValue = v; pendingSpeed = true; },
-                0.5f, PlatformLimits.MaxSpeed.Value, 2f, 0.1f, lift.LocalCanEdit);
+                0.5f, PlatformLimits.MaxSpeed.Value, LiftPlatform.DefaultSpeed, 0.1f, lift.LocalCanEdit);
             Help("Applies from the next trip. The server max speed is " + PlatformLimits.MaxSpeed.Value.ToString("0.#") +
                 " m/s. The lift eases in and out at each end.", 40f);
 

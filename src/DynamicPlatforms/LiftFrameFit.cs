@@ -34,7 +34,7 @@ namespace DynamicPlatforms
     /// from rounding up.
     /// </summary>
     static float Dimension(float radius) =>
-      Math.Max(1, (float)Math.Ceiling((2D * (radius - 2F) - .00001D) * 4D) / 4F);
+      Math.Max(1, (float)Math.Ceiling((2D * (radius - LiftPlatform.BuildAllowance) - .00001D) * 4D) / 4F);
     internal float MinimumWidth(int shape) =>
       Math.Max(Dimension(shape == 2 ? Math.Max(Math.Max(x, z), diagonal)
         : shape == 1 ? x : Math.Max(x, z)),

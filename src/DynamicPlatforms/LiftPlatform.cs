@@ -409,7 +409,7 @@ namespace DynamicPlatforms
                         if (covered != null && collisionProfile != null && collisionProfile.Covers(box)) covered.Add(collider);
                         // Measurement stops at 513 surfaces. Callers treat a list longer than 512
                         // as over budget.
-                        if (surfaces.Count > 512) return surfaces;
+                        if (surfaces.Count > DynamicMotionShared.SurfaceProfile.MaxInputs) return surfaces;
                     }
                 if (coverage != null) coverage[member] = covered;
             }
@@ -482,7 +482,7 @@ namespace DynamicPlatforms
                 // what was measured. A loaded cabin that changed or is only partly loaded then
                 // keeps full collision.
                 if (ZNet.instance == null || ZNet.instance.IsServer() && (!DynamicMotionShared.SavedMotionWorld.TryMemberCount("dp_lift", Key, out committed) || committed != currentMembers) ||
-                    collisionProfile.MemberCount != currentMembers || currentSurfaces.Count > 512 ||
+                    collisionProfile.MemberCount != currentMembers || currentSurfaces.Count > DynamicMotionShared.SurfaceProfile.MaxInputs ||
                     DynamicMotionShared.SurfaceProfile.Signature(currentSurfaces) != collisionProfile.InputSignature) {
                     collisionProfile = null; previewSignature = "";
                     RestoreTripCollision("Cabin changed or is not fully loaded. Measure again when complete.");

@@ -85,7 +85,7 @@ internal static class LiftRules {
         }
         // Allows 0.25 m of slack beyond the lift's own zone check before rejecting.
         if (!l.BoundsInside(bounds, 0.25f)) {
-          reason = "Pieces on a lift must stay within " + 2f.ToString("0.#") +
+          reason = "Pieces on a lift must stay within " + LiftPlatform.BuildAllowance.ToString("0.#") +
                    " m beyond its base and below " + l.CabinHeight.ToString("0.#") + " m.";
           return PlacementVerdict.Blocked;
         }

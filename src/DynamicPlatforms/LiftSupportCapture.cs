@@ -101,7 +101,7 @@ internal static class LiftSupportCapture {
       var other = b.ClosestPoint(point);
       point = a.ClosestPoint(other);
       var gap = point - other;
-      if (gap.sqrMagnitude <= .08f * .08f) return true;
+      if (gap.sqrMagnitude <= LiftSupportFit.ContactTolerance * LiftSupportFit.ContactTolerance) return true;
     }
     return false;
   }

@@ -147,7 +147,7 @@ namespace DynamicPlatforms
                 if ((existing - p).sqrMagnitude < 0.01f) return;
             // Once 400 points exist, further new points set capped and are dropped; duplicates
             // return earlier without setting it.
-            if (points.Count >= 400)
+            if (points.Count >= PlatformGrid.MaxSnapPoints)
             {
                 capped = true;
                 return;
