@@ -319,9 +319,9 @@ namespace DynamicPlatforms
             zdo.Set(KLocalPos, root.InverseTransformPoint(piece.transform.position));
             zdo.Set(KLocalRot, Quaternion.Inverse(root.rotation) * piece.transform.rotation);
             // Reuses an existing attachment so re-attaching only reloads the stored pose.
-            var item = piece.GetComponent<LiftAttachment>() ?? piece.AddComponent<LiftAttachment>();
-            item.Load();
-            return item;
+            var attachment = piece.GetComponent<LiftAttachment>() ?? piece.AddComponent<LiftAttachment>();
+            attachment.Load();
+            return attachment;
         }
 
         private void Awake() { nview = GetComponent<ZNetView>(); Load(); }

@@ -359,12 +359,12 @@ namespace DynamicPlatforms
                 // Storage targets are excluded first, so the editor key on a container attached to
                 // a lift does not open the lift editor.
                 if (!hovered || MotionEditorInput.StorageTarget(hovered)) return;
-                LiftCallButton control = hovered ? hovered.GetComponentInParent<LiftCallButton>() : null;
+                LiftCallButton callButton = hovered ? hovered.GetComponentInParent<LiftCallButton>() : null;
                 // A call button takes priority over the lift it sits on. A valid button the player
                 // cannot configure consumes the key press without opening anything.
-                if (control && control.Valid)
+                if (callButton && callButton.Valid)
                 {
-                    if (control.CanConfigure) Open(Mode.Button, null, control, PageDisplay, control.GetComponent<LiftControlPresentation>());
+                    if (callButton.CanConfigure) Open(Mode.Button, null, callButton, PageDisplay, callButton.GetComponent<LiftControlPresentation>());
                     return;
                 }
                 LiftPlatform target = LiftPlatform.FindFrom(hovered);
